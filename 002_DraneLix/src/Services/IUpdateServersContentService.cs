@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using DraneLix.Servers;
+
+namespace DraneLix.Services;
+
+public interface IUpdateServersContentService
+{
+    Task ProcessServersInBatchesAsync(List<DayZServer> pageServers, CancellationToken ct, bool isInitialReset);
+    int GetTotalServersCount();
+    /// <summary>
+    /// Returns how many servers were added; servers already held are not counted.
+    /// </summary>
+    int AddUniqueServers(IEnumerable<DayZServer> servers);
+    void ClearServers();
+    void UpdateFilterOptions();
+    /// <summary>
+    /// The result is nullable, so callers must handle no matching server.
+    /// </summary>
+    DayZServer? UpdateServerPing(string serverKey, int ping);
+}

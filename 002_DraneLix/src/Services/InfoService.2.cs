@@ -1,0 +1,6 @@
+namespace DraneLix.Services
+{
+    public partial class InfoService : IInfoService
+    {
+    }
+}

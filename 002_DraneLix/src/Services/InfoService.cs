@@ -1,0 +1,13 @@
+namespace DraneLix.Services
+{
+    /// <summary>
+    /// A no-op: OpenAsync completes at once without doing anything.
+    /// </summary>
+    public class InfoService : IInfoService
+    {
+        public Task OpenAsync(CancellationToken ct = default)
+        {
+            return Task.CompletedTask;
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using DraneLix.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using System.Windows.Controls;
+
+namespace DraneLix.Views.ModManager
+{
+    public partial class ProgressPanelView : UserControl
+    {
+        public ProgressPanelView()
+        {
+            InitializeComponent();
+            // The view model is taken from the host container at construction.
+            var vm = App.HostApp.Services.GetRequiredService<ProgressPanelViewModel>();
+            DataContext = vm;
+        }
+    }
+}
