@@ -27,7 +27,7 @@ internal static class WorkshopDescriptionParser
     /// closing [/url] or a tag.
     /// </summary>
     private static readonly Regex PlainUrlRegex = new(
-        @"(?<url>https?://[^\s\]\)<>""']+)", // Fallback for plain http(s) URLs in the body.
+        @"(?<url>https?://[^\s\[\]\)<>""']+)", // Fallback for plain http(s) URLs in the body.
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // <a href="..."> in HTML.

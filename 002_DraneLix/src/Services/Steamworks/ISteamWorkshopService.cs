@@ -31,5 +31,5 @@ public interface ISteamWorkshopService : IAsyncDisposable
     /// <summary>
     /// Details are requested in batches of batchSize, 50 by default.
     /// </summary>
-    Task<List<WorkshopItem>> GetLocalSubscriptionsWithDetailsAsync(int batchSize = 50);
+    Task<List<WorkshopItem>> GetLocalSubscriptionsWithDetailsAsync(int batchSize = 50, CancellationToken ct = default);
 }

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.Messaging;
 using DraneLix.Messages;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Steamworks;
 
@@ -12,7 +13,7 @@ namespace DraneLix.Services.Steamworks;
 public sealed class SteamRuntime(
     uint appId,
     uint probeAppId,
-    ILogger<ISteamRuntime> logger) : ISteamRuntime {
+    ILogger<ISteamRuntime> logger) : ISteamRuntime, IHostedService, IAsyncDisposable {
     private readonly uint _appId = appId;
 
     private readonly WeakReferenceMessenger _messenger = WeakReferenceMessenger.Default;
