@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
-using DraneLix.utils;
+using DraneLix.Utils;
 
 namespace DraneLix.DTO;
 

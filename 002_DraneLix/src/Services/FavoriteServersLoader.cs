@@ -1,4 +1,5 @@
 using DraneLix.Services.db;
+using DraneLix.Services.stores;
 using System.Runtime.CompilerServices;
 
 namespace DraneLix.Services

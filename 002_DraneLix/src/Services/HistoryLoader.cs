@@ -1,4 +1,5 @@
 using DraneLix.Services.db;
+using DraneLix.Services.stores;
 using DraneLix.Windows;
 using System.Runtime.CompilerServices;
 using System.Windows;

@@ -1,7 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using DraneLix.Services.stores;
-using DraneLix.utils;
+using DraneLix.Utils;
 using Microsoft.Extensions.Logging;
 
 namespace DraneLix.Services
@@ -26,10 +26,10 @@ namespace DraneLix.Services
         /// the edges is still removed.
         /// </summary>
         public string GetNormalized(string? nickname)
-            => DraneLix.utils.NicknameRules.Normalize(nickname).Trim();
+            => DraneLix.Utils.NicknameRules.Normalize(nickname).Trim();
 
         public bool IsValid(string? nickname)
-            => DraneLix.utils.NicknameRules.IsValid(GetNormalized(nickname));
+            => DraneLix.Utils.NicknameRules.IsValid(GetNormalized(nickname));
 
         /// <summary>
         /// Returns "OBNOVELPlayer" whenever the stored nickname is missing or invalid, so callers

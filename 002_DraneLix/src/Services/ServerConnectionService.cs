@@ -1,5 +1,6 @@
-using DraneLix.Servers;
+using DraneLix.DTO;
 using DraneLix.Services.Steamworks;
+using DraneLix.Services.stores;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

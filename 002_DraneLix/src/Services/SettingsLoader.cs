@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Threading.Tasks;
 
 using DraneLix.DTO;
-using DraneLix.Helpers;
+using DraneLix.Services.stores;
 using DraneLix.Services;
 using DraneLix.Services.db;
 using DraneLix.ViewModels;

@@ -12,8 +12,8 @@ using DraneLix.Services.db;
 namespace DraneLix.Services
 {
     /// <summary>
-    /// Stores each Settings property as a string under its property name. AdditionalMods is kept as
-    /// a JSON array.
+    /// Stores each Settings property as a string under its property name. AdditionalMods and
+    /// DisabledLocalMods are kept as JSON arrays.
     /// </summary>
     public sealed class SettingsService : ISettingsService
     {
@@ -82,6 +82,18 @@ namespace DraneLix.Services
                 }
             }
 
+            if (dict.TryGetValue(nameof(Settings.DisabledLocalMods), out var disabledJson) && !string.IsNullOrWhiteSpace(disabledJson))
+            {
+                try
+                {
+                    settings.DisabledLocalMods = JsonSerializer.Deserialize<List<string>>(disabledJson, JsonOpts) ?? new List<string>();
+                }
+                catch
+                {
+                    settings.DisabledLocalMods = new List<string>();
+                }
+            }
+
             return settings;
         }
 
@@ -102,6 +114,7 @@ namespace DraneLix.Services
                 [nameof(Settings.ScriptDebug)] = settings.ScriptDebug.ToString(),
                 [nameof(Settings.AdditionalParameters)] = settings.AdditionalParameters,
                 [nameof(Settings.AdditionalMods)] = modsJson,
+                [nameof(Settings.DisabledLocalMods)] = JsonSerializer.Serialize(settings.DisabledLocalMods ?? new List<string>(), JsonOpts),
                 [nameof(Settings.Nickname)] = settings.Nickname,
                 [nameof(Settings.DisableBattlEye)] = settings.DisableBattlEye.ToString(),
                 [nameof(Settings.RunAsAdmin)] = settings.RunAsAdmin.ToString(),

@@ -5,8 +5,8 @@ using DraneLix.Filtering;
 using DraneLix.Filtering.Criteria;
 using DraneLix.Helpers;
 using DraneLix.Messages;
-using DraneLix.Servers;
-using DraneLix.Stores;
+using DraneLix.DTO;
+using DraneLix.Services.stores;
 using Microsoft.Extensions.Logging;
 
 namespace DraneLix.Services

@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using DraneLix.Services;
+using DraneLix.Services.stores;
 using DraneLix.Utils;
 using DraneLix.ViewModels.Startup;
 using Microsoft.Extensions.DependencyInjection;

@@ -6,7 +6,7 @@ using DraneLix.DTO;
 using DraneLix.Services.modsPath;
 using DraneLix.Services.stores;
 using DraneLix.Services.Steamworks;
-using DraneLix.utils;
+using DraneLix.Utils;
 using DraneLix.Windows;
 
 namespace DraneLix.Services.Dayz;

@@ -4,7 +4,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Linq;
 using DraneLix.DTO;
-using DraneLix.Servers;
+using DraneLix.Services.stores;
 using DraneLix.Services.Steamworks;
 using FileSystemLinks;
 

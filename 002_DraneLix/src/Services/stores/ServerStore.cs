@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using DraneLix.DTO;
-using DraneLix.utils;
+using DraneLix.Utils;
 
 namespace DraneLix.Services.stores;
 

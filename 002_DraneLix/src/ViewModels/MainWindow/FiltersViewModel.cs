@@ -3,7 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using DraneLix.DTO;
 using DraneLix.Messages;
-using DraneLix.Servers;
+using DraneLix.Services.stores;
 using DraneLix.Services;
 using System;
 using System.Collections.Generic;

@@ -7,7 +7,7 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using DraneLix.DTO;
 using DraneLix.Messages;
-using DraneLix.Servers;
+using DraneLix.Services.stores;
 using DraneLix.Services;
 using DraneLix.Utils;
 using Microsoft.Extensions.Logging;
@@ -189,7 +189,7 @@ public partial class ServersGridViewModel : ObservableObject
         }
     }
 
-    private void OnServerPingsUpdated(object recipient, ServerPingsUpdatedMessage message)
+    private void OnServerPingsUpdated(object recipient, ServersDataUpdatedMessage message)
     {
         // The sequence is enumerated once here, on the sender's thread, so the count check and the
         // dispatched loop see the same list.
@@ -397,7 +397,7 @@ public partial class ServersGridViewModel : ObservableObject
         // explicitly.
         _messenger.Register<FilterChangedMessage>(this, CurrentFilterOnPropertyChanged);
         _messenger.Register<ServersUpdatedMessage>(this, OnServersChanged);
-        _messenger.Register<ServerPingsUpdatedMessage>(this, OnServerPingsUpdated);
+        _messenger.Register<ServersDataUpdatedMessage>(this, OnServerPingsUpdated);
         _messenger.Register<ServerLoadingProgressMessage>(this, OnServerLoadingProgress);
         
         // Every change to DisplayedRows re-evaluates the overlay, so emptying the list shows it

@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DraneLix.DTO;
 using DraneLix.Services;
+using DraneLix.Services.stores;
 using Lucene.Net.Util;
 using System;
 using System.Collections.ObjectModel;

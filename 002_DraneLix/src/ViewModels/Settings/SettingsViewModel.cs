@@ -10,6 +10,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DraneLix.DTO;
 using DraneLix.Services;
+using DraneLix.Services.stores;
 using DraneLix.Messages;
 using CommunityToolkit.Mvvm.Messaging;
 using DraneLix.Utils;
@@ -190,7 +191,7 @@ namespace DraneLix.ViewModels.Settings
             PropertyChanged += OnSelfPropertyChanged;
             // A weak subscription filtered to Settings, so the store does not keep this view model
             // alive.
-            System.ComponentModel.PropertyChangedEventManager.AddHandler(_settingsStore, SettingsStoreOnPropertyChanged, nameof(DraneLix.Services.SettingsStore.Settings));
+            System.ComponentModel.PropertyChangedEventManager.AddHandler(_settingsStore, SettingsStoreOnPropertyChanged, nameof(SettingsStore.Settings));
             AttachObservedSettings(_settingsStore.Settings);
         }
 
@@ -239,7 +240,7 @@ namespace DraneLix.ViewModels.Settings
 
         private void SettingsStoreOnPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(DraneLix.Services.SettingsStore.Settings))
+            if (e.PropertyName == nameof(SettingsStore.Settings))
             {
                 AttachObservedSettings(_settingsStore.Settings);
             }
@@ -512,6 +513,9 @@ namespace DraneLix.ViewModels.Settings
                 // Background settings
                 BackgroundMode = BackgroundMode,
                 CustomBackgroundPath = CustomBackgroundPath,
+
+                // Set by the mods grid, not on this page: carried over so a save keeps it.
+                DisabledLocalMods = _settingsStore.Settings?.DisabledLocalMods ?? new(),
             };
 
             // A non-empty text field wins over the AdditionalMods collection, and collection-only
