@@ -227,7 +227,7 @@ namespace DraneLix.Managers
             // The count is read when the event arrives, so it includes only batches added before
             // this point.
             int loadedServersCount = _updateServersContentService.GetTotalServersCount();
-            _messenger.Send(new ServerLoadingProgressMessage(percent, processedPages, totalPages, loadedServersCount));
+            _messenger.Send(new ServerLoadingProgressMessage(IsPolling, IsRefreshing, percent, processedPages, totalPages, loadedServersCount));
         }
 
         private void OnLoadingStateChanged(bool isPolling, bool isRefreshing)

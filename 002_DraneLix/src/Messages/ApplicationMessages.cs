@@ -64,10 +64,10 @@ public sealed class ModsLoadingStateChangedMessage
     public bool IsLoading { get; }
     public bool IsRefresh { get; }
 
-    public ModsLoadingStateChangedMessage(bool isLoading, bool isRefresh)
+    public ModsLoadingStateChangedMessage(bool isLoading, bool IsRefresh)
     {
         IsLoading = isLoading;
-        IsRefresh = isRefresh;
+        this.IsRefresh = IsRefresh;
     }
 }
 
@@ -107,14 +107,14 @@ public sealed class ModsStatusUpdatedMessage
         /// Lets each receiver react only to the mod whose id matches.
         /// </summary>
         public ulong PublishedFileId { get; }
-        public bool IsInstalling { get; }
-        public bool IsDeleting { get; }
+        public bool IsInOperation { get; }
+        public bool IsNeedCancel { get; }
 
-        public ModOperationStateMessage(ulong publishedFileId, bool isInstalling, bool isDeleting)
+        public ModOperationStateMessage(ulong publishedFileId, bool IsInOperation, bool IsNeedCancel = false)
         {
             PublishedFileId = publishedFileId;
-            IsInstalling = isInstalling;
-            IsDeleting = isDeleting;
+            this.IsInOperation = IsInOperation;
+            this.IsNeedCancel = IsNeedCancel;
         }
     }
 
@@ -174,3 +174,74 @@ public sealed class ModsStatusUpdatedMessage
             TotalPlayersOnline = totalPlayersOnline;
         }
     }
+
+/// <summary>
+/// A batch of servers for the list; Value is deconstructed as (Type, Servers).
+/// </summary>
+public class ServersUpdatedMessage : ValueChangedMessage<(ServerUpdateType Type, IEnumerable<DayZServer> Servers)>
+{
+    public ServersUpdatedMessage(ServerUpdateType type, IEnumerable<DayZServer> servers) : base((type, servers))
+    {
+    }
+}
+
+public class ServerLoadingStateMessage
+{
+    public ServerLoadingStateMessage(bool isLoading, bool isRefreshing)
+    {
+        IsLoading = isLoading;
+        IsRefreshing = isRefreshing;
+    }
+    public bool IsLoading { get; }
+    public bool IsRefreshing { get; }
+}
+
+/// <summary>
+/// Page progress of a server load. IsActive is false once polling has ended, which hides the
+/// grid's loading overlay.
+/// </summary>
+public class ServerLoadingProgressMessage
+{
+    public ServerLoadingProgressMessage(bool isPolling, bool isRefreshing, int percent, int processedPages, int totalPages, int serversLoaded)
+    {
+        IsActive = isPolling;
+        IsRefresh = isRefreshing;
+        Percent = percent;
+        ProcessedPages = processedPages;
+        TotalPages = totalPages;
+        ServersLoaded = serversLoaded;
+    }
+    public bool IsActive { get; }
+    public bool IsRefresh { get; }
+    public int Percent { get; }
+    public int ProcessedPages { get; }
+    public int TotalPages { get; }
+    public int ServersLoaded { get; }
+}
+
+/// <summary>
+/// Has no data; asks for the server list to be loaded again.
+/// </summary>
+public class RefreshServersMessage
+{
+}
+
+public class RefreshServerPingMessage
+{
+    public RefreshServerPingMessage(DayZServer server) => Server = server;
+    public DayZServer Server { get; }
+}
+
+/// <summary>
+/// Null values mean the default background.
+/// </summary>
+public class BackgroundChangedMessage
+{
+    public BackgroundChangedMessage(string? customBackgroundPath, string? backgroundMode)
+    {
+        CustomBackgroundPath = customBackgroundPath;
+        BackgroundMode = backgroundMode;
+    }
+    public string? CustomBackgroundPath { get; }
+    public string? BackgroundMode { get; }
+}

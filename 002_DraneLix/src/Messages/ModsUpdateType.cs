@@ -10,5 +10,6 @@ public enum ModsUpdateType
     Reset,      // Полная перезагрузка (обнулить список)
     Add,        // Метод добавить
     Replace,    // Замена
-    Remove      // Удаление
+    Remove,     // Удаление
+    Refresh
 }

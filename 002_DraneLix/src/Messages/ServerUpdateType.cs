@@ -1,5 +1,3 @@
-using DraneLix.Servers;
-
 namespace DraneLix.Messages;
 
 /// <summary>
