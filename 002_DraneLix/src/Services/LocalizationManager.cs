@@ -79,6 +79,26 @@ namespace DraneLix.Services
         }
 
         /// <summary>
+        /// The string resource <paramref name="key"/> of the application, formatted with
+        /// <paramref name="args"/> when any are given. A missing resource gives the key itself, and
+        /// a template that does not format gives the template unformatted.
+        /// </summary>
+        public static string GetString(string key, params object?[] args)
+        {
+            if (Application.Current?.TryFindResource(key) is not string template)
+                return key;
+
+            try
+            {
+                return args.Length > 0 ? string.Format(template, args) : template;
+            }
+            catch (FormatException)
+            {
+                return template;
+            }
+        }
+
+        /// <summary>
         /// GetResourceStream throws for missing pack resources, so any exception is treated as
         /// "file not found".
         /// </summary>

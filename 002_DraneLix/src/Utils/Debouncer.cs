@@ -1,5 +1,3 @@
-using DraneLix.Debouncing;
-
 namespace DraneLix.utils;
 
 public sealed class Debouncer(TimeSpan delay) : IDebouncer

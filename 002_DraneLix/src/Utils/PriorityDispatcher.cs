@@ -91,7 +91,7 @@ public class PriorityDispatcher<T>(Func<T, CancellationToken, Task> handler, Fun
         oldCts.Dispose();
         // Выравниваем семафор после _pq.Clear
         while (_signal.CurrentCount > 0)
-            _signal.Wait(timeout: 0);
+            _signal.Wait(0);
     }
 
     private async Task<T?> ReadAsync(CancellationToken ct)

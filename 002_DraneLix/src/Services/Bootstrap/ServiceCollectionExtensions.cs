@@ -15,6 +15,7 @@ using DraneLix.Services.Social;
 using DraneLix.Services.Steamworks;
 using DraneLix.Services.stores;
 using DraneLix.Services.Tags;
+using DraneLix.Services.UI;
 using DraneLix.Services.WindowServices;
 using DraneLix.utils.UI;
 using DraneLix.ViewModels.MainWindow;

@@ -43,8 +43,8 @@ public class ServerPingRefresher : IServerRefresher, IHostedService
 
         // === Инициализация диспетчера ===
         _dispatcher = new PriorityDispatcher<DayZServer>(
-            processor: ProcessServerAsync,
-            priorityFunc: CalculatePriority
+            handler: ProcessServerAsync,
+            prioritySelector: CalculatePriority
         )
         {
             MaxConcurrency = 10 // Параллельных пингов
