@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using DraneLix.Servers;
+using DraneLix.DTO;
 
 namespace DraneLix.Services;
 

@@ -1,4 +1,4 @@
-using DraneLix.Servers;
+using DraneLix.DTO;
 using DraneLix.Utils;
 using Microsoft.Extensions.Logging;
 using System;

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
-using DraneLix.Servers;
+using DraneLix.DTO;
 
 namespace DraneLix.Windows;
 

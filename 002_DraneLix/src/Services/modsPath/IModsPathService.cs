@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using DraneLix.Servers;
+using DraneLix.DTO;
 
 namespace DraneLix.Services.modsPath;
 
