@@ -178,7 +178,7 @@ public sealed class CrosshairSettingsService
         try
         {
             if (code.StartsWith("OBNOVEL:", StringComparison.Ordinal))
-                code = code[4..];
+                code = code["OBNOVEL:".Length..];
 
             var bytes = Convert.FromBase64String(code);
             var json = System.Text.Encoding.UTF8.GetString(bytes);
