@@ -10,10 +10,11 @@ public partial class FilterItem : ObservableObject
 	/// The field is set directly, so the initial value raises no notification and does not invoke
 	/// the callback.
 	/// </summary>
-	public FilterItem(string name, bool isSelected = false, Action? onSelectionChanged = null)
+	public FilterItem(string name, bool isSelected = false, int count = 0, Action? onSelectionChanged = null)
 	{
 		Name = name;
 		_isSelected = isSelected;
+		_count = count;
 		_onSelectionChanged = onSelectionChanged;
 	}
 
@@ -22,6 +23,9 @@ public partial class FilterItem : ObservableObject
 
 	[ObservableProperty]
 	private string _name = string.Empty;
+
+	[ObservableProperty]
+	private int _count;
 
 	/// <summary>
 	/// Runs only after a real change to IsSelected.
