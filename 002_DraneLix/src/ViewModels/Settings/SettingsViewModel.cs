@@ -589,7 +589,7 @@ namespace DraneLix.ViewModels.Settings
             await Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 if (Application.Current.MainWindow is Windows.MainWindow mainWindow &&
-                    mainWindow.DataContext is DraneLix.ViewModels.MainViewModel main)
+                    mainWindow.DataContext is DraneLix.ViewModels.MainWindow.MainViewModel main)
                 {
                     main.IsStartupSettingsOpen = false;
                     main.SelectedSection = DraneLix.ViewModels.MainSection.Mods;
