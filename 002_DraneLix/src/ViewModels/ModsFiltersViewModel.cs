@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DraneLix.DTO;
-using DraneLix.Services;
+using DraneLix.Services.stores;
 using DraneLix.Services.Steamworks;
 using DraneLix.Windows;
 
@@ -20,7 +20,7 @@ namespace DraneLix.ViewModels
         private readonly ModsFilterStore _filterStore;
         private readonly ISteamWorkshopService _workshop;
 
-        public ModsFilterStore Filter => _filterStore;
+        public ModsFilter Filter => _filterStore.Filter;
 
         [ObservableProperty]
         private int installedModsCount;
@@ -240,7 +240,7 @@ namespace DraneLix.ViewModels
         [RelayCommand]
         private void Reset()
         {
-            _filterStore.Reset();
+            _filterStore.Filter.Reset();
         }
 
         [RelayCommand(AllowConcurrentExecutions = false)]

@@ -211,7 +211,7 @@ namespace DraneLix.Services.Bootstrap
             
             services.AddSingleton<ModManagerViewModel>();
             services.AddSingleton<ModsGridViewModel>();
-            services.AddSingleton<ModsFiltersViewModel>();
+            services.AddSingleton<ViewModels.ModsFiltersViewModel>();
             services.AddSingleton<ModsToolbarViewModel>();
             services.AddSingleton<ProgressPanelViewModel>();
 

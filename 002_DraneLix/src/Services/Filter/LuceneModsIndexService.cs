@@ -39,7 +39,7 @@ public class LuceneModsIndexService : BaseLuceneIndexService<WorkshopItem, ulong
         // 3) ranks above the same hit in the description (boost 2).
         var doc = new Document
         {
-            new StringField(FIELD_ID, mod.PublishedFileId.ToString(), Field.Store.NO),
+            new StringField(FIELD_ID, mod.PublishedFileId.ToString(), Field.Store.YES),
             new TextField(FIELD_NAME, mod.Title ?? string.Empty, Field.Store.NO) { Boost = 3.0f },
             new TextField(FIELD_DESCRIPTION, mod.Description, Field.Store.NO) { Boost = 2.0f }
         };

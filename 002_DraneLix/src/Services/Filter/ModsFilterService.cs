@@ -97,8 +97,9 @@ public class ModsFilterService : IModsFilterService
 
         if (!string.IsNullOrEmpty(filter.FilterText))
         {
-            // The hit limit is the full mod count so no matching mod is cut off.
-            var foundIds = _luceneModsIndexService.Search(filter.FilterText, allMods.Count());
+            // The hit limit is the index's default, not this list's count: the grid filters in
+            // chunks, and a chunk-sized limit would cut off matches of later chunks.
+            var foundIds = _luceneModsIndexService.Search(filter.FilterText);
             query = allMods.Where(x => foundIds.Contains(x.PublishedFileId)).ToList();
         }
         else

@@ -1,10 +1,11 @@
 using DraneLix.DTO;
-using DraneLix.ViewModels;
+using DraneLix.ViewModels.ModManager;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace DraneLix.Views.ModManager
 {
@@ -36,7 +37,7 @@ namespace DraneLix.Views.ModManager
                 _loadStarted = true;
                 try
                 {
-                    await vm.EnsureLoadedAsync();
+                    await vm.VisibilityChanged(true);
                 }
                 catch
                 {
@@ -81,5 +82,15 @@ namespace DraneLix.Views.ModManager
             }
         }
 
+        /// <summary>
+        /// The nearest element of type T at or above child. Text elements such as a Run are no
+        /// Visual, so their parent is taken from the logical tree.
+        /// </summary>
+        private static T? FindVisualParent<T>(DependencyObject? child) where T : DependencyObject
+        {
+            while (child is not null and not T)
+                child = child is Visual ? VisualTreeHelper.GetParent(child) : LogicalTreeHelper.GetParent(child);
+            return child as T;
+        }
     }
 }
