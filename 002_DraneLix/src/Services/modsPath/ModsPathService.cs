@@ -16,7 +16,7 @@ namespace DraneLix.Services.modsPath;
 public class ModsPathService : IModsPathService
 {
     
-    private readonly Settings _settings;
+    private readonly SettingsStore _settingsStore;
     private readonly ISteamWorkshopService _steamWorkshop;
 
     /// <summary>
@@ -26,7 +26,7 @@ public class ModsPathService : IModsPathService
     /// <param name="steamWorkshop">Service used to query workshop items.</param>
     public ModsPathService(SettingsStore settingsStore, ISteamWorkshopService steamWorkshop)
     {
-        _settings = settingsStore.Settings;
+        _settingsStore = settingsStore;
         _steamWorkshop = steamWorkshop;
     }
 
@@ -57,7 +57,7 @@ public class ModsPathService : IModsPathService
     private List<string> CreateSimLinks(List<WorkshopItem> modsinfo)
     {
         // Create simlinks .../DayZClient/!dzal/@modname
-        var targetRoot = Path.Combine(_settings.GameClientPath, "!dzal");
+        var targetRoot = Path.Combine(_settingsStore.Settings.GameClientPath, "!dzal");
         Directory.CreateDirectory(targetRoot);
 
         var targetRelative = new List<string>();
@@ -102,8 +102,10 @@ public class ModsPathService : IModsPathService
         var targetRelative   = new List<string>();
         targetRelative.AddRange(modsWorkshopPath);
         // Configured additional mods come after the workshop links and are passed through
-        // unchanged.
-        targetRelative.AddRange(_settings.AdditionalMods);  // load other mods from the list of additional mods
+        // unchanged, apart from those the user disabled for launch.
+        var settings = _settingsStore.Settings;
+        targetRelative.AddRange(settings.AdditionalMods
+            .Where(m => !settings.DisabledLocalMods.Contains(m, StringComparer.OrdinalIgnoreCase)));  // load other mods from the list of additional mods
 
         return targetRelative;
     }
