@@ -1,6 +1,8 @@
 using DraneLix.DTO;
+using DraneLix.Services.Dayz;
 using DraneLix.Services.Steamworks;
 using DraneLix.Services.stores;
+using DraneLix.Windows;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -20,6 +22,7 @@ public class ServerConnectionService
     public DayZServer? CurrentServer => _lastServer;
     private readonly DayZLaunchService _dayZLaunch;
     private readonly ServerHistoryStore _historyStore;
+    private readonly ServerStore _serverStore;
     private readonly SubscribeModsService _modsService; 
     private readonly ServerHistoryService _serverHistory;
     private readonly ISteamWorkshopService _workshopService;
@@ -28,11 +31,13 @@ public class ServerConnectionService
         SubscribeModsService modsService,
         DayZLaunchService dayZLaunch,
         ServerHistoryStore historyStore,
-        ServerHistoryService serverHistory)
+        ServerHistoryService serverHistory,
+        ServerStore serverStore)
     {
         _workshopService = workshopService;
         _dayZLaunch = dayZLaunch;
         _historyStore = historyStore;
+        _serverStore = serverStore;
         _serverHistory = serverHistory;
         _modsService = modsService;
 
@@ -88,13 +93,24 @@ public class ServerConnectionService
     }
 
     /// <summary>
+    /// A server that needs a password asks for it first; cancelling the window cancels the join.
     /// The address goes into the database and the in-memory store before the game launches.
     /// </summary>
     private async Task Connect(DayZServer server)
     {
+        string? password = null;
+        if (server.PasswordRequired)
+        {
+            var passwordWindow = new ServerPasswordWindow(server);
+            if (passwordWindow.ShowDialog() != true)
+                return;
+            password = passwordWindow.Password;
+        }
+
         await _serverHistory.AddAsync(server.Address);
         _historyStore.Adresses.Add(server.Address);
-        await _dayZLaunch.LaunchDayZ(server);
+        _serverStore.LaunchedServer = server;
+        await _dayZLaunch.LaunchDayZ(server, password);
     }
 
     public void SetCurrentServer(DayZServer server)

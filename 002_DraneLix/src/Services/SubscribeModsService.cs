@@ -27,9 +27,11 @@ namespace DraneLix.Services
             try
             {
                 var wizard = _serviceProvider.GetRequiredService<ModSubscriptionViewModel>();
-                // Attached to each view model instance resolved for a dialog.
+                // The view model is a singleton: the handler is attached for this dialog only and
+                // removed when it closes, so one Play joins once.
                 wizard.PlayClicked += ViewModelOnPlayClicked;
                 var dialog = new ModSubscriptionWindow(wizard, list);
+                dialog.Closed += (_, _) => wizard.PlayClicked -= ViewModelOnPlayClicked;
                 if (owner != null)
                     dialog.Owner = owner;
 

@@ -1,10 +1,9 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DraneLix.DTO;
-using DraneLix.Helpers;
 using DraneLix.Services;
 using DraneLix.Services.Steamworks;
-using DraneLix.Utils;
+using DraneLix.utils;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
