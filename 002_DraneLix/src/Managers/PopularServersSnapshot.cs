@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using DraneLix.DTO;
-using DraneLix.Managers.Internal;
 using DraneLix.ViewModels;
 
 namespace DraneLix.Managers

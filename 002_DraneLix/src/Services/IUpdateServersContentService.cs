@@ -19,4 +19,8 @@ public interface IUpdateServersContentService
     /// The result is nullable, so callers must handle no matching server.
     /// </summary>
     DayZServer? UpdateServerPing(string serverKey, int ping);
+    /// <summary>
+    /// Copies a refreshed server onto the stored one of that key; null when the key is unknown.
+    /// </summary>
+    DayZServer? UpdateServerData(string serverKey, DayZServer fresh);
 }

@@ -1,11 +1,9 @@
 using System.Collections.Concurrent;
 using System.Windows;
 using CommunityToolkit.Mvvm.Messaging;
-using DraneLix.Filtering;
-using DraneLix.Filtering.Criteria;
-using DraneLix.Helpers;
 using DraneLix.Messages;
 using DraneLix.DTO;
+using DraneLix.Services.Server;
 using DraneLix.Services.stores;
 using Microsoft.Extensions.Logging;
 
@@ -190,6 +188,54 @@ namespace DraneLix.Services
 
             _logger.LogTrace("[UpdateServerPing] Server not found:  {ServerKey}", serverKey);
             return null;
+        }
+
+        /// <summary>
+        /// Copies the refreshed values of a server (ping, players, name, details...) onto the
+        /// stored server of that key and returns it, or null for an unknown key. The identity
+        /// (Ip, QueryPort) and the interface state (favourite, expanded) stay as they are.
+        /// </summary>
+        public DayZServer? UpdateServerData(string serverKey, DayZServer fresh)
+        {
+            if (!_serversByKey.TryGetValue(serverKey, out var server))
+            {
+                lock (_addressLock) server = _serverStore.Servers.FirstOrDefault(s => $"{s.Ip}:{s.QueryPort}" == serverKey);
+            }
+
+            if (server is null)
+            {
+                _logger.LogTrace("[UpdateServerData] Server not found:  {ServerKey}", serverKey);
+                return null;
+            }
+
+            server.Ping = fresh.Ping;
+            server.GamePort = fresh.GamePort;
+            server.SteamId = fresh.SteamId;
+            server.Name = fresh.Name;
+            server.AppId = fresh.AppId;
+            server.GameDir = fresh.GameDir;
+            server.Product = fresh.Product;
+            server.Version = fresh.Version;
+            server.Region = fresh.Region;
+            server.Map = fresh.Map;
+            server.GameType = fresh.GameType;
+            server.Players = fresh.Players;
+            server.MaxPlayers = fresh.MaxPlayers;
+            server.Bots = fresh.Bots;
+            server.IsSecure = fresh.IsSecure;
+            server.IsDedicated = fresh.IsDedicated;
+            server.OS = fresh.OS;
+            server.PasswordRequired = fresh.PasswordRequired;
+            server.FirstPerson = fresh.FirstPerson;
+            server.PlayerQueue = fresh.PlayerQueue;
+            server.Time = fresh.Time;
+            server.TimeAcceleration = fresh.TimeAcceleration;
+            server.Official = fresh.Official;
+            server.Description = fresh.Description;
+            server.Mods = fresh.Mods;
+            server.Tags = fresh.Tags;
+            server.LastSeen = fresh.LastSeen;
+            return server;
         }
 
         /// <summary>

@@ -8,6 +8,7 @@ namespace DraneLix.Services.Server;
 
 public class NewServerFetcher(ApiServersService apiServersService) : IServersFetcher, IDisposable {
     private int _pagesDone;
+    private CancellationTokenSource? _pollCts;
 
     public void Dispose() {
     }
@@ -34,6 +35,10 @@ public class NewServerFetcher(ApiServersService apiServersService) : IServersFet
     public async Task StartServersPollingAsync(int startPage = 1, CancellationToken ct = default) {
         OnPollingStateChanged?.Invoke(true);
         _pagesDone = 0;
+        LastErrorMessage = null;
+        // Linked so that StopServersPolling, as well as the caller's token, ends this pass.
+        _pollCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        ct = _pollCts.Token;
         var pageChannel = Channel.CreateUnbounded<int>();
         var pool = new ChannelWorkerPool<int>(
             pageChannel.Reader,
@@ -72,6 +77,11 @@ public class NewServerFetcher(ApiServersService apiServersService) : IServersFet
         var done = Interlocked.Increment(ref _pagesDone);
         OnFetchProgress?.Invoke(done, response.TotalPages);
         return response;
+    }
+
+    public Task StopServersPolling() {
+        _pollCts?.Cancel();
+        return Task.CompletedTask;
     }
 
     private void HandleError(Exception err, int page) {

@@ -112,7 +112,7 @@ namespace DraneLix.Services.Server
 
                 var fresh = await ProcessRefresh(server, ct);
                 if (fresh is not null)
-                    _messenger.Send(new ServersDataUpdatedMessage(new List<DayZServer> { fresh }));
+                    _messenger.Send(new ServersDataUpdatedMessage(new List<DayZServer> { ApplyToStore(server.Address, fresh) ?? fresh }));
             }
             catch (OperationCanceledException)
             {

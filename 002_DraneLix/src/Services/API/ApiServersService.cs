@@ -1,5 +1,4 @@
 using DraneLix.DTO;
-using DraneLix.Utils;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -9,11 +8,13 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
+using OBNOVELDesktop.Core.Exceptions;
 
-namespace DraneLix.Steam;
+namespace DraneLix.Services.API;
 
 /// <summary>
-/// Reads paged server lists from the web service and maps each entry to a DayZServer.
+/// Reads paged server lists and single servers from the web service and maps each entry to a
+/// DayZServer through ServerApiItemMapper.
 /// </summary>
 public class ApiServersService
 {
@@ -43,7 +44,7 @@ public class ApiServersService
     /// both for an empty body and for an empty server list. Throws JsonException when the body
     /// cannot be parsed.
     /// </summary>
-    public async Task<List<DayZServer>> GetServersAsync(int page = 1, int pageSize = 100, CancellationToken cancellationToken = default)
+    public async Task<ServersResponse> GetServersAsync(int page = 1, int pageSize = 100, CancellationToken cancellationToken = default)
     {
         var requestUri = $"servers?page={page}&pageSize={pageSize}&withDetails=true";
 
@@ -84,18 +85,12 @@ public class ApiServersService
                 throw new EmptyServerResponseException();
             }
 
-            // Map API items to our DayZServer model
-            var mappedTasks = response.Servers.Select(MapToDayZServer);
-            // WhenAll keeps the order of the API items.
-            var mappedArray = await Task.WhenAll(mappedTasks).ConfigureAwait(false);
-            // Ping is set to 1 only in MapToDayZServer, and only when the item has detailed info.
-            // Items mapped without it are kept only if DayZServer's own Ping is positive.
-            var mapped = mappedArray.Where(server => server.Ping > 0);
-            var result = mapped.ToList();
+            // Map API items to our DayZServer model; Select keeps the order of the API items.
+            var result = response.Servers.Select(ServerApiItemMapper.Map).ToList();
 
             _logger?.LogInformation("Loaded {Count} servers from page {Page}/{TotalPages} (Total: {Total})", result.Count, page, response.TotalPages, response.Total);
 
-            return result;
+            return new ServersResponse(result, response.HasNext, response.Page, response.TotalPages);
         }
         finally
         {
@@ -104,76 +99,22 @@ public class ApiServersService
         }
     }
 
-    private async Task<DayZServer> MapToDayZServer(ServersApiItem item)
+    /// <summary>
+    /// Reads one server by its address ("ip:queryport"); returns null when the service knows no
+    /// such server (404). The first commit names no path for it: servers/{address} is assumed, in
+    /// the style of servers/promoted.
+    /// </summary>
+    public async Task<DayZServer?> GetServerAsync(string address, CancellationToken cancellationToken = default)
     {
-        var parts = item.Addr?.Split(':') ?? [];
-        string ip = parts.Length > 0 ? parts[0] : string.Empty;
-        ushort queryPort = parts.Length > 1 && ushort.TryParse(parts[1], out var p2) ? p2 : (ushort)0;
+        using var resp = await _http.GetAsync($"servers/{address}", cancellationToken).ConfigureAwait(false);
+        if (resp.StatusCode == System.Net.HttpStatusCode.NotFound)
+            return null;
+        if (!resp.IsSuccessStatusCode)
+            throw new HttpRequestException($"Error fetching server {address}: {(int)resp.StatusCode} {resp.ReasonPhrase}");
 
-        if (item.DetailedInfo != null)
-        {
-            // A non-null detailed ip replaces the one from addr. A detailed query port replaces it
-            // only when it is non-zero.
-            ip = item.DetailedInfo.Ip ?? ip;
-            queryPort = item.DetailedInfo.PortQuery != 0 ? item.DetailedInfo.PortQuery : queryPort;
-        }
-
-        var server = new DayZServer
-        {
-            Ip = ip,
-            QueryPort = queryPort,
-            GamePort = item.GamePort,
-            SteamId = ulong.TryParse(item.SteamId, out var sid) ? sid : 0,
-            Name = item.Name ?? string.Empty,
-            AppId = item.AppId,
-            GameDir = item.GameDir ?? "dayz",
-            Product = item.Product ?? "dayz",
-            Version = item.Version ?? string.Empty,
-            Region = item.Region,
-            Map = item.Map ?? string.Empty,
-            GameType = item.GameType ?? string.Empty,
-            Players = item.Players,
-            MaxPlayers = item.MaxPlayers,
-            Bots = item.Bots,
-            IsSecure = item.Secure,
-            IsDedicated = item.Dedicated,
-            OS = item.OS
-        };
-
-        if (item.DetailedInfo != null)
-        {
-            server.PasswordRequired = item.DetailedInfo.Password;
-            server.FirstPerson = item.DetailedInfo.FirstPerson ?? false;
-            server.PlayerQueue = item.DetailedInfo.PlayersQueue;
-            server.Ping = 1;
-            server.Time = item.DetailedInfo.Time ?? "";
-            var isDay = ServerTimeOfDay.IsDay(server.Time);
-            // If the time cannot be classed as day or night, the day rate is used, then the night
-            // rate. Both may still be null.
-            server.TimeAcceleration = isDay switch
-            {
-                true => item.DetailedInfo.DayAcceleration,
-                false => item.DetailedInfo.NightAcceleration,
-                null => item.DetailedInfo.DayAcceleration ?? item.DetailedInfo.NightAcceleration
-            };
-            server.Official = item.DetailedInfo.Official;
-            server.Description = DayZServer.NormalizeDescription(item.DetailedInfo.Description);
-
-            if (item.DetailedInfo.Mods != null)
-            {
-                // Mods stays untouched when the detailed info has no mod list.
-                server.Mods = item.DetailedInfo.Mods.Select(m => new ModInfo
-                {
-                    WorkshopId = m.Id,
-                    Name = m.Title ?? string.Empty
-                }).ToList();
-            }
-        }
-
-        server.LastSeen = DateTimeOffset.UtcNow;
-        server.Source = "API";
-
-        return server;
+        await using var stream = await resp.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        var item = await JsonSerializer.DeserializeAsync<ServerApiItem>(stream, _jsonOptions, cancellationToken).ConfigureAwait(false);
+        return item is null ? null : ServerApiItemMapper.Map(item);
     }
 
     /// <summary>
@@ -207,37 +148,6 @@ public class ApiServersService
         return response.TotalPages;
     }
 
-    // JSON converter for ServerOS enum
-    private class ServerOSConverter : JsonConverter<ServerOs>
-    {
-        /// <summary>
-        /// Strings are matched case-insensitively: "w" or "W" gives Windows, "l" gives Linux, and
-        /// anything else gives Unknown. A number is cast as is, with no range check. Any other
-        /// token, including null, gives Unknown.
-        /// </summary>
-        public override ServerOs Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-        {
-            if (reader.TokenType == JsonTokenType.String)
-            {
-                var str = reader.GetString()?.ToLowerInvariant();
-                return str switch
-                {
-                    "w" => ServerOs.Windows,
-                    "l" => ServerOs.Linux,
-                    _ => ServerOs.Unknown
-                };
-            }
-            if (reader.TokenType == JsonTokenType.Number)
-                return (ServerOs)reader.GetInt32();
-            return ServerOs.Unknown;
-        }
-
-        public override void Write(Utf8JsonWriter writer, ServerOs value, JsonSerializerOptions options)
-        {
-            writer.WriteStringValue(value.ToString());
-        }
-    }
-
     // API response models
     private class ServersApiResponse
     {
@@ -260,10 +170,11 @@ public class ApiServersService
         public bool HasPrevious { get; set; }
 
         [JsonPropertyName("servers")]
-        public List<ServersApiItem> Servers { get; set; } = [];
+        public List<ServerApiItem> Servers { get; set; } = [];
     }
+}
 
-    private class ServersApiItem
+    public class ServerApiItem
     {
         [JsonPropertyName("addr")]
         public string? Addr { get; set; }
@@ -320,7 +231,7 @@ public class ApiServersService
         public DetailedInfo? DetailedInfo { get; set; }
     }
 
-    private class DetailedInfo
+    public class DetailedInfo
     {
         [JsonPropertyName("name")]
         public string? Name { get; set; }
@@ -383,7 +294,7 @@ public class ApiServersService
         public int? Ping { get; set; }
     }
 
-    private class ModItem
+    public class ModItem
     {
         [JsonPropertyName("id")]
         public ulong Id { get; set; }
@@ -391,4 +302,12 @@ public class ApiServersService
         [JsonPropertyName("title")]
         public string? Title { get; set; }
     }
-}
+
+    /// <summary>
+    /// The body of servers/promoted: the same items as a list page, under "servers".
+    /// </summary>
+    public class PromotedServersResponse
+    {
+        [JsonPropertyName("servers")]
+        public List<ServerApiItem>? servers { get; set; }
+    }
