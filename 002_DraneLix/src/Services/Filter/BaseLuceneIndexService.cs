@@ -23,7 +23,6 @@ public abstract class BaseLuceneIndexService<TEntity, TKey> : IDisposable
     protected readonly Directory _indexDirectory;
     protected SearcherManager _searcherManager;
     protected IndexWriter _writer;
-    private int _lastIndexedCount = -1;
 
 
     protected BaseLuceneIndexService(
@@ -94,36 +93,19 @@ public abstract class BaseLuceneIndexService<TEntity, TKey> : IDisposable
         if (_writer == null)
             throw new InvalidOperationException("Index writer is not initialized");
 
-        // Only collections report a count. Lazy sequences get -1 and are always reindexed.
-        var n = entities switch
-        {
-            ICollection<TEntity> c => c.Count,
-            IReadOnlyCollection<TEntity> r => r.Count,
-            _ => -1
-        };
-
-
-        // Only the count is compared, so a collection the same size as the last full index is
-        // treated as already indexed. Empty input always goes through and clears the index.
-        if (n > 0 && n == _lastIndexedCount) return;
-
-        // Searches keep seeing the old documents until the commit and refresh below.
+        // Every call rebuilds, since a list of the same size may hold other entities. Searches
+        // keep seeing the old documents until the commit and refresh below.
         _writer.DeleteAll();
-        var count = 0;
 
         foreach (var entity in entities)
         {
             var doc = CreateDocument(entity);
             _writer.AddDocument(doc);
-            count++;
         }
 
         _writer.Commit();
         // Searchers already acquired keep their old view; the next Acquire sees the new one.
         _searcherManager?.MaybeRefresh();
-
-        // Taken from the enumeration, so lazy sources record their real size.
-        _lastIndexedCount = count;
     }
 
 
@@ -134,9 +116,6 @@ public abstract class BaseLuceneIndexService<TEntity, TKey> : IDisposable
     {
         if (_writer == null)
             throw new InvalidOperationException("Index writer is not initialized");
-
-        // Any single change invalidates the count shortcut, so the next IndexEntities rebuilds.
-        _lastIndexedCount = -1;
 
         var entityKey = GetEntityKey(entity);
         var keyString = KeyToString(entityKey);
@@ -155,9 +134,6 @@ public abstract class BaseLuceneIndexService<TEntity, TKey> : IDisposable
     {
         if (_writer == null)
             throw new InvalidOperationException("Index writer is not initialized");
-
-        _lastIndexedCount = -1;
-
 
         _writer.DeleteDocuments(new Term(GetKeyFieldName(), KeyToString(key)));
         _writer.Commit();
@@ -259,9 +235,6 @@ public abstract class BaseLuceneIndexService<TEntity, TKey> : IDisposable
     {
         if (_writer == null)
             throw new InvalidOperationException("Index writer is not initialized");
-
-        // Resets the count shortcut so the next full index is not skipped.
-        _lastIndexedCount = -1;
 
         _writer.DeleteAll();
         _writer.Commit();

@@ -40,24 +40,24 @@ namespace DraneLix.Services.Filter
             var favSet = favorites as HashSet<string> ?? new HashSet<string>(favorites);
             var histSet = history as HashSet<string> ?? new HashSet<string>(history);
 
-            // Every counter except Shown is taken over this filtered list, so the counts reflect
+            // Every counter except TotalServers is taken over this filtered list, so the counts reflect
             // the current filter rather than the full server list.
             var filtered = servers.Where(s => _matcher.Matches(s, favSet, histSet, filter)).ToList();
 
             var counts = new Counts(
-                Shown: servers.Count,
-                Filtered: filtered.Count,
-                Favorites: filtered.Count(s => favSet.Contains(s.Address)),
-                History: filtered.Count(s => histSet.Contains(s.Address)),
+                TotalServers: servers.Count,
+                FilteredServers: filtered.Count,
+                FavoriteServers: filtered.Count(s => favSet.Contains(s.Address)),
+                PreviouslyPlayed: filtered.Count(s => histSet.Contains(s.Address)),
                 NoPassword: filtered.Count(s => !s.PasswordRequired),
                 Modded: filtered.Count(s => s.Mods is { Count: > 0 }),
                 Official: filtered.Count(s => s.Official),
-                Fp: filtered.Count(s => s.FirstPerson == true),
-                Tp: filtered.Count(s => s.FirstPerson != true),
+                FirstPerson: filtered.Count(s => s.FirstPerson == true),
+                ThirdPerson: filtered.Count(s => s.FirstPerson != true),
                 NotFull: filtered.Count(s => s.Players < s.MaxPlayers),
                 LowPing: filtered.Count(s => s.Ping is int ping && ping >= 0 && ping <= filter.MaxPing),
-                BeOn: filtered.Count(s => s.BattleyeEnabled),
-                EmptySlots: filtered.Count(s => s.Players > 0)
+                AntiCheat: filtered.Count(s => s.BattleyeEnabled),
+                Online: filtered.Count(s => s.Players > 0)
             );
 
             var byMap = ComputeFacetCounts(filtered, s => s.Map);

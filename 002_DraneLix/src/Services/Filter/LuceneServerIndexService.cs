@@ -16,8 +16,8 @@ using System;
 namespace DraneLix.Services.Filter
 {
     /// <summary>
-    /// Search index over server rows, keyed by address. All fields are indexed but not stored, so a
-    /// search returns only keys, which the caller maps back to rows.
+    /// Search index over server rows, keyed by address. Only the key field is stored, so a search
+    /// returns only keys, which the caller maps back to rows.
     /// </summary>
     public class LuceneServerIndexService : BaseLuceneIndexService<ServerRow, string>
     {
@@ -63,7 +63,7 @@ namespace DraneLix.Services.Filter
         {
             Document doc = new Document
             {
-                new StringField(FIELD_SERVER_ID, server.Address, Field.Store.NO)
+                new StringField(FIELD_SERVER_ID, server.Address, Field.Store.YES)
             };
 
             doc.Add(new TextField(FIELD_SERVER_NAME, server.Name ?? string.Empty, Field.Store.NO) { Boost = 3.0f });

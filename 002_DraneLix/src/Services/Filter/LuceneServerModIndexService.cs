@@ -59,7 +59,7 @@ namespace DraneLix.Services.Filter
             
             var doc = new Document
             {
-                new StringField(FIELD_ID, mod.WorkshopId?.ToString() ?? "0", Field.Store.NO),
+                new StringField(FIELD_ID, mod.WorkshopId?.ToString() ?? "0", Field.Store.YES),
                 new TextField(FIELD_NAME, mod.Name ?? string.Empty, Field.Store.NO) { Boost = 3.0f },
                 new TextField(FIELD_NAME_NGRAM, cleanName, Field.Store.YES) { Boost = 2.0f }
             };

@@ -12,7 +12,7 @@ public sealed class ServerFilterMatcher : IServerFilterMatcher
         DayZServer server,
         HashSet<string> favorites,
         HashSet<string> history,
-        Filter filter)
+        DTO.Filter filter)
     {
         var text = filter.FilterText;
 

@@ -21,7 +21,7 @@ public class ServerFilterService
         _luceneServerService = luceneServerService;
     }
 
-    public List<ServerRow> Filter(IEnumerable<ServerRow> allServers, Filter filter)
+    public List<ServerRow> Filter(IEnumerable<ServerRow> allServers, DTO.Filter filter)
     {
         // The input is materialized once because it is both indexed and iterated.
         var serversList = allServers.ToList();
@@ -57,6 +57,11 @@ public class ServerFilterService
                     .Select(r => r.Trim()),
                 StringComparer.OrdinalIgnoreCase);
 
+        var versionsList = filter.GetSelectedVersions();
+        HashSet<string>? selectedVersions = versionsList.Any()
+            ? new HashSet<string>(versionsList.Select(v => v.Trim()), StringComparer.OrdinalIgnoreCase)
+            : null;
+
         return serversList.Where(server =>
         {
             // Search hits are keyed by the string form of the server address.
@@ -73,6 +78,9 @@ public class ServerFilterService
                 var region = server.Region?.Trim() ?? string.Empty;
                 if (!selectedRegions.Contains(region)) return false;
             }
+
+            if (selectedVersions != null && !selectedVersions.Contains(server.Version?.Trim() ?? string.Empty))
+                return false;
 
             if (filter.Favourite && !server.Favorite) return false;
             if (filter.Joined && !server.Joined) return false;
@@ -162,7 +170,7 @@ public class ServerFilterService
     /// <summary>
     /// The synchronous filter runs on a pool thread so the calling thread stays free.
     /// </summary>
-    public async Task<List<ServerRow>> FilterServersAsync(IEnumerable<ServerRow> allServers, Filter filter)
+    public async Task<List<ServerRow>> FilterServersAsync(IEnumerable<ServerRow> allServers, DTO.Filter filter)
     {
         return await Task.Run(() => Filter(allServers, filter));
     }

@@ -67,6 +67,7 @@ public partial class ServerBrowserViewModel : ObservableObject
         _messenger.Register<RefreshServerPingMessage>(this, OnRefreshPing);
         _messenger.Register<ServerLoadingStateMessage>(this, OnServerLoadingStateChanged);
         _messenger.Register<ServerFetchingErrorMessage>(this, OnServerFetchingError);
+        _messenger.Register<ServersUpdatedMessage>(this, OnServersUpdated);
 
         ConfigureFiltersTimer();
 
@@ -89,7 +90,7 @@ public partial class ServerBrowserViewModel : ObservableObject
         // Clear runs before the forced load starts, so the load never begins while the old state
         // is still present.
         _loadingManager.Clear();
-        await _loadingManager.LoadServers(forceRefresh: true);
+        await _loadingManager.LoadServers(isRefresh: true);
     }
 
     [RelayCommand]
@@ -132,6 +133,15 @@ public partial class ServerBrowserViewModel : ObservableObject
         _logger.LogInformation("Received RefreshServersMessage, triggering server refresh");
         // Execute refresh asynchronously to avoid blocking
         _ = Task.Run(async () => await Refresh());
+    }
+
+    /// <summary>
+    /// Every batch of servers makes the filter options stale for the next timer tick.
+    /// </summary>
+    private void OnServersUpdated(object recipient, ServersUpdatedMessage message)
+    {
+        _filtersDirty = true;
+        TotalServersLoaded = _updateServersContentService.GetTotalServersCount();
     }
 
     private void OnServerFetchingError(object recipient, ServerFetchingErrorMessage message)

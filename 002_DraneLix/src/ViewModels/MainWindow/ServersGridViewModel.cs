@@ -9,12 +9,13 @@ using DraneLix.DTO;
 using DraneLix.Messages;
 using DraneLix.Services.stores;
 using DraneLix.Services;
+using DraneLix.Services.Filter;
 using DraneLix.Utils;
+using DraneLix.utils;
 using Microsoft.Extensions.Logging;
-using Steamworks;
 using System.Windows.Data;
 using System.Windows.Threading;
-using ExternalLink = DraneLix.Utils.ExternalLink;
+using ExternalLink = DraneLix.utils.ExternalLink;
 
 namespace DraneLix.ViewModels.MainWindow;
 
@@ -28,7 +29,7 @@ public partial class ServersGridViewModel : ObservableObject
     
     private readonly IFavoriteServersService  _favoriteServers;
     private readonly FavoriteServersStore     _favoriteServersStore;
-    private readonly FilterService            _filterService;
+    private readonly ServerFilterService      _filterService;
     private readonly FilterStore              _filterStore;
     private readonly ServerHistoryStore       _historyStore;
     private readonly ILogger<ServersGridViewModel> _logger;
@@ -296,7 +297,7 @@ public partial class ServersGridViewModel : ObservableObject
                         // A row that passes the ping threshold still has to pass the other
                         // criteria, so it goes through the full filter against a snapshot.
                         var filterSnapshot = CloneFilterForApply(_filterStore.CurrentFilter);
-                        var reappend = _filterService.FilterServers(poppedInRows, filterSnapshot);
+                        var reappend = _filterService.Filter(poppedInRows, filterSnapshot);
                         if (reappend.Count > 0)
                         {
                             // Rows that rejoin are appended at the end of ServerRows; a full Sort
@@ -374,13 +375,12 @@ public partial class ServersGridViewModel : ObservableObject
         IFavoriteServersService favoriteServers,
         FilterStore       filterStore,
         ServerStore       serverStore,
-        FilterService     filterService,
+        ServerFilterService filterService,
         ServerHistoryService serverHistory,
         ServerConnectionService serverConnectionService,
         ILogger<ServersGridViewModel> logger,
         ServerHistoryStore historyStore,
-        FavoriteServersStore favoriteServersStore,
-        ServersFetcher serversFetcher)
+        FavoriteServersStore favoriteServersStore)
     {
         _favoriteServers        = favoriteServers;
         _filterStore            = filterStore;

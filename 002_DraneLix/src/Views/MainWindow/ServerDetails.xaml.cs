@@ -1,4 +1,4 @@
-using DraneLix.ViewModels;
+using DraneLix.ViewModels.MainWindow;
 using Microsoft.Extensions.DependencyInjection;
 using System.Windows.Controls;
 

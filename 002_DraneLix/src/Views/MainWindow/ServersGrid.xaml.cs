@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Input;
+using System.Windows.Media;
 using DraneLix.Utils;
 using DraneLix.ViewModels.MainWindow;
 using Microsoft.Extensions.DependencyInjection;
@@ -205,6 +206,22 @@ public partial class ServersGrid : UserControl
     }
 
     /// <summary>
+    /// Walks up from the clicked element to the first T. A Hyperlink or Run is not a Visual, so its
+    /// parent comes from the logical tree.
+    /// </summary>
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current != null)
+        {
+            if (current is T found)
+                return found;
+            current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current);
+        }
+
+        return null;
+    }
+
+    /// <summary>
     /// Handled is set in finally so the Hyperlink never navigates by itself, even if opening
     /// throws.
     /// </summary>
@@ -214,7 +231,7 @@ public partial class ServersGrid : UserControl
         {
             // Shows the confirmation dialog first; only http and https links are opened, and the
             // result is not used.
-            DraneLix.Utils.ExternalLink.TryOpen(e.Uri, Window.GetWindow(this), confirmBeforeOpen: true);
+            DraneLix.utils.ExternalLink.TryOpen(e.Uri, Window.GetWindow(this), confirmBeforeOpen: true);
         }
         finally
         {
