@@ -22,7 +22,7 @@ public sealed class NewsManager : INewsManager
     {
         try
         {
-            var items = (await _dayZNewsService.GetLatestAsync(count)).ToList();
+            var items = (await _dayZNewsService.GetLatestAsync(count, 0, CancellationToken.None)).ToList();
 
             // An empty result counts as a failure, with the empty list kept alongside the message.
             if (items.Count == 0)

@@ -1,5 +1,4 @@
 using DraneLix.DTO;
-using DraneLix.ViewModels.LanguageSelectWindows;
 using DraneLix.Windows;
 using System;
 using System.Windows;

@@ -16,6 +16,7 @@ public partial class LanguageSelectWindow : Window
         // App.HostApp must be built before this window is created; GetRequiredService throws if
         // the view model is not registered.
         var vm = App.HostApp.Services.GetRequiredService<LanguageSelectViewModel>();
+        ViewModel = vm;
         DataContext = vm;
 
         Loaded += (_, _) => vm.Load();

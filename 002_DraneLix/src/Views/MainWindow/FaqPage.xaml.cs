@@ -1,4 +1,4 @@
-using DraneLix.Utils;   // ExternalLink
+using DraneLix.utils;   // ExternalLink
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
