@@ -183,7 +183,8 @@ public sealed class StartupManager : IStartupManager
             return null;
 
         // 15) Проверка Steam
-        _startupSteamVerificator.VerifySteam();
+        if (!_startupSteamVerificator.VerifySteam())
+            return null;
 
         _loadingWindowService.SetProgress(100);
         return nickname;

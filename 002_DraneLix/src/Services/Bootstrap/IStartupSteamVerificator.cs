@@ -3,7 +3,8 @@ namespace DraneLix.Services.Bootstrap;
 public interface IStartupSteamVerificator
 {
     /// <summary>
-    /// Returns no result, so the caller gets no value to check.
+    /// Returns false when the gate refused: the launcher is then shutting down, and the start
+    /// must not go on (the shutdown itself runs later on the dispatcher).
     /// </summary>
-    void VerifySteam();
+    bool VerifySteam();
 }

@@ -26,7 +26,7 @@ public class StartupSteamVerificator : IStartupSteamVerificator
         _logger = logger;
     }
 
-    public void VerifySteam()
+    public bool VerifySteam()
     {
         var gate = _steamRuntime.GetStartupGate();
         _logger.LogInformation("Steam startup gate: {Gate}", gate);
@@ -39,9 +39,10 @@ public class StartupSteamVerificator : IStartupSteamVerificator
         };
 
         if (window == null)
-            return;
+            return true;
 
         window.ShowDialog();
         _shoutdown.Shutdown(1);
+        return false;
     }
 }

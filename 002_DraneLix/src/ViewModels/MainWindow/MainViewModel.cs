@@ -11,7 +11,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using DraneLix.DTO;
-using DraneLix.helpers.AsyncCommands;
 using DraneLix.Managers;
 using DraneLix.Managers.VMManagers;
 using DraneLix.Messages;
