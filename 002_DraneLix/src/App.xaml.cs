@@ -5,6 +5,7 @@ using System.Windows.Threading;
 using DraneLix.Managers;
 using DraneLix.Services.Bootstrap;
 using DraneLix.Services.WindowServices;
+using DraneLix.ViewModels.Crosshair;
 using DraneLix.Windows;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -60,6 +61,11 @@ public partial class App : Application
             // window and its view models are resolved.
             await HostApp.StartAsync();
             _logger.LogInformation("Host started successfully");
+
+            // Built before MainViewModel, whose constructor allows the crosshair, and before the
+            // Mods page, so that Workshop download progress reaches the status bar from the start.
+            HostApp.Services.GetRequiredService<CrosshairViewModel>();
+            HostApp.Services.GetRequiredService<IModsManager>();
 
             var mainWindow = HostApp.Services.GetRequiredService<MainWindow>();
             MainWindow = mainWindow;

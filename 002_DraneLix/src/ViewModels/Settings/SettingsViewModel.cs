@@ -496,7 +496,8 @@ namespace DraneLix.ViewModels.Settings
                 ScriptDebug = ScriptDebug,
                 AdditionalParameters = AdditionalParameters,
 
-                Nickname = Nickname,
+                // An invalid nickname (empty included) is not saved: the stored one stays.
+                Nickname = NicknameRules.IsValid(Nickname) ? Nickname : _settingsStore.Settings?.Nickname ?? string.Empty,
                 DisableBattlEye = DisableBattlEye,
                 RunAsAdmin = RunAsAdmin,
                 DiscordWidget = DiscordWidget,
