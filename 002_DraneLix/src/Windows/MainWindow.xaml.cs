@@ -81,7 +81,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// With MinimizeLauncherToTray on, closing the window sends it to the tray. An application
-    /// shutdown (tray "Exit") cannot be cancelled, so it still closes.
+    /// shutdown (tray "Exit") cannot be cancelled, so it still closes, and the queued minimise
+    /// then finds the window closed (not visible) and adds no tray icon.
     /// </summary>
     private void OnClosing(object? sender, CancelEventArgs e)
     {
@@ -89,7 +90,11 @@ public partial class MainWindow : Window
             return;
 
         e.Cancel = true;
-        Dispatcher.BeginInvoke(() => _tray.MinimizeToTrayFromClose(this));
+        Dispatcher.BeginInvoke(() =>
+        {
+            if (IsVisible)
+                _tray.MinimizeToTrayFromClose(this);
+        });
     }
 
     private void BackgroundVideo_MediaOpened(object sender, RoutedEventArgs e) =>
