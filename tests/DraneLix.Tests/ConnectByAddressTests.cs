@@ -11,6 +11,7 @@ public class ConnectByAddressTests
 {
     [Theory]
     [InlineData("--connect1.2.3.4:2302", "1.2.3.4:2302")]
+    [InlineData("--connect 1.2.3.4:2302", "1.2.3.4:2302")]
     [InlineData("dzal://connect/1.2.3.4:2302", "1.2.3.4:2302")]
     [InlineData("dzal://connect/1.2.3.4", "")]
     [InlineData("dzal://connect/host:2302", "")]
@@ -19,7 +20,8 @@ public class ConnectByAddressTests
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
         start.ArgumentList.Add(typeof(Program).Assembly.Location);
         start.ArgumentList.Add("--other");
-        start.ArgumentList.Add(argument);
+        // A space separates arguments: "--connect 1.2.3.4:2302" is passed as two.
+        foreach (var part in argument.Split(' ')) start.ArgumentList.Add(part);
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();

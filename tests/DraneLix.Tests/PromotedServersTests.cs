@@ -80,6 +80,20 @@ public class PromotedServersTests : IDisposable
         Assert.Equal(["10.0.0.5:27016"], _lists.Last().Servers.Select(s => s.Address));
     }
 
+    [Fact]
+    public async Task AStarShowsInTheFavouritesListRebuiltWhenFavouritesChange()
+    {
+        // As the main window does: favourites changed, so the Home list is built again.
+        Task? rebuilt = null;
+        _manager.Initialize();
+        _manager.FavoritesChanged += (_, _) => rebuilt = _manager.LoadPopularServers(ServerListMode.Favorites);
+
+        await _manager.ToggleFavoriteAsync(_store.Servers[2]);
+        await rebuilt!;
+
+        Assert.Equal(["10.0.0.3:27016"], _lists.Last().Servers.Select(s => s.Address));
+    }
+
     private sealed class PromotedApi(string body) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>

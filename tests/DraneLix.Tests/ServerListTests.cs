@@ -45,43 +45,58 @@ public class ServerListTests : IDisposable
     }
 
     [Fact]
-    public async Task LoadReadsEveryPageIntoTheStoreWithProgressAndMessages()
+    public async Task LoadReadsEveryPageIntoTheStoreAndAnnouncesIt()
     {
         _api.Respond = (request, _) => Json(Page(PageOf(request), 2,
             Item($"10.0.{PageOf(request)}.1:27016"), Item($"10.0.{PageOf(request)}.2:27016")));
         var updates = Record<ServersUpdatedMessage>();
-        var progress = Record<ServerLoadingProgressMessage>();
-        var errors = Record<ServerFetchingErrorMessage>();
 
         await NewLoader().LoadServers();
 
         Assert.Equal(["10.0.1.1:27016", "10.0.1.2:27016", "10.0.2.1:27016", "10.0.2.2:27016"],
             _store.Servers.Select(s => s.Address).Order());
         Assert.Equal([ServerUpdateType.Reset, ServerUpdateType.Add], updates.Select(u => u.Value.Type));
-        var last = progress.Last();
-        Assert.Equal((false, 100, 2, 2, 4), (last.IsActive, last.Percent, last.ProcessedPages, last.TotalPages, last.ServersLoaded));
-        Assert.Equal("", Assert.Single(errors).ErrorText);
     }
 
     [Fact]
     public async Task EmptyPageEndsWithTheErrorMessageAndARefreshReloads()
     {
         _api.Respond = (_, _) => Json("");
-        var errors = Record<ServerFetchingErrorMessage>();
-        var states = Record<ServerLoadingStateMessage>();
-        var loader = NewLoader();
+        var loader = NewLoader(withManager: false);
+        var errors = new ConcurrentQueue<string>();
+        var states = new ConcurrentQueue<bool>();
+        var progress = new ConcurrentQueue<(int, int, int)>();
+        var servers = new ConcurrentQueue<DayZServer>();
+        loader.ServerFetchingError += errors.Enqueue;
+        loader.LoadingStateChanged += (_, isRefreshing) => states.Enqueue(isRefreshing);
+        loader.ServerProgressChanged += (percent, processed, total) => progress.Enqueue((percent, processed, total));
+        loader.ServersUpdated += batch => batch.ForEach(servers.Enqueue);
 
         await loader.LoadServers();
 
-        Assert.Equal("Server returned empty response", errors.Last().ErrorText);
-        Assert.Empty(_store.Servers);
+        Assert.Equal("Server returned empty response", errors.Last());
+        Assert.Empty(servers);
 
         _api.Respond = (_, _) => Json(Page(1, 1, Item("10.0.0.1:27016")));
         await loader.LoadServers(isRefresh: true);
 
-        Assert.Equal("", errors.Last().ErrorText);
-        Assert.Single(_store.Servers);
-        Assert.All(states.TakeLast(2), s => Assert.True(s.IsRefreshing));
+        Assert.Equal("", errors.Last());
+        Assert.Single(servers);
+        Assert.All(states.TakeLast(2), Assert.True);
+        Assert.Equal((100, 1, 1), progress.Last());
+    }
+
+    [Fact]
+    public async Task ALoadAnnouncesOnlyTheServersItAdds()
+    {
+        // Pushed by the Home list's promoted servers before the list loads.
+        _content.AddUniqueServers([new DayZServer { Ip = "10.0.0.1", QueryPort = 27016 }]);
+        _api.Respond = (_, _) => Json(Page(1, 1, Item("10.0.0.1:27016"), Item("10.0.0.2:27016")));
+        var updates = Record<ServersUpdatedMessage>();
+
+        await NewLoader().LoadServers();
+
+        Assert.Equal(["10.0.0.2:27016"], updates.SelectMany(u => u.Value.Servers).Select(s => s.Address));
     }
 
     [Fact]
@@ -212,13 +227,14 @@ public class ServerListTests : IDisposable
 
     /// <summary>
     /// The loader with its fetcher and the manager subscribed to it, as the container builds them.
-    /// The manager's dispatcher is only used by LoadServers, which these tests do not call.
+    /// The manager passes the loader's state and progress on through the WPF dispatcher, which
+    /// this host lacks, so a test that reads them takes the loader's own events, without the manager.
     /// </summary>
-    private ServersLoaderService NewLoader()
+    private ServersLoaderService NewLoader(bool withManager = true)
     {
         var loader = new ServersLoaderService(new NewServerFetcher(_apiService),
             NullLogger<IServersLoaderService>.Instance, new DescriptionTagService(new TagParser()));
-        _ = new ServerLoadingManager(NullLogger<ServerLoadingManager>.Instance, loader, null!, _content, _messenger,
+        if (withManager) _ = new ServerLoadingManager(NullLogger<ServerLoadingManager>.Instance, loader, null!, _content, _messenger,
             new ServerPingRefresher(NullLogger<IServerRefresher>.Instance, _content, _ping));
         return loader;
     }

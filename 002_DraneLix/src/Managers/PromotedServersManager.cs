@@ -191,8 +191,8 @@ namespace DraneLix.Managers
         }
 
         /// <summary>
-        /// The service call comes first; the local store changes only if it succeeds. On failure
-        /// the store is left as it was, the error is logged and nothing is rethrown.
+        /// The local store changes first, so the handlers of the service's Changed read it. A
+        /// failed service call is logged and not rethrown.
         /// </summary>
         public async Task ToggleFavoriteAsync(DayZServer server)
         {
@@ -205,13 +205,13 @@ namespace DraneLix.Managers
             {
                 if (_favoriteServersStore.Favorites.Contains(server.Address))
                 {
-                    await _favoriteServersService.RemoveAsync(server.Address);
                     _favoriteServersStore.Favorites.Remove(server.Address);
+                    await _favoriteServersService.RemoveAsync(server.Address);
                 }
                 else
                 {
-                    await _favoriteServersService.AddAsync(server.Address);
                     _favoriteServersStore.Favorites.Add(server.Address);
+                    await _favoriteServersService.AddAsync(server.Address);
                 }
             }
             catch (Exception ex)
@@ -278,8 +278,8 @@ namespace DraneLix.Managers
         /// </summary>
         private async Task PushPromotedServers(List<DayZServer> servers)
         {
-            _updateServersContentService.AddUniqueServers(servers);
-            _messenger.Send(new ServersUpdatedMessage(ServerUpdateType.Add, servers));
+            // Only the servers added now, so a second fetch adds no second row.
+            _messenger.Send(new ServersUpdatedMessage(ServerUpdateType.Add, _updateServersContentService.AddUniqueServers(servers)));
 
             foreach (var server in servers)
             {

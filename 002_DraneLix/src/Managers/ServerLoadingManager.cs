@@ -227,12 +227,13 @@ namespace DraneLix.Managers
             // The count is read when the event arrives, so it includes only batches added before
             // this point.
             int loadedServersCount = _updateServersContentService.GetTotalServersCount();
-            _messenger.Send(new ServerLoadingProgressMessage(IsPolling, IsRefreshing, percent, processedPages, totalPages, loadedServersCount));
+            var message = new ServerLoadingProgressMessage(IsPolling, IsRefreshing, percent, processedPages, totalPages, loadedServersCount);
+            _dispatcher.RunAsync(() => _messenger.Send(message));
         }
 
         private void OnLoadingStateChanged(bool isPolling, bool isRefreshing)
         {
-            _messenger.Send(new ServerLoadingStateMessage(isPolling, IsRefreshing));
+            _dispatcher.RunAsync(() => _messenger.Send(new ServerLoadingStateMessage(isPolling, IsRefreshing)));
         }
 
         /// <summary>
@@ -245,14 +246,15 @@ namespace DraneLix.Managers
             bool isFirst = _updateServersContentService.GetTotalServersCount() == 0;
             var appended = _updateServersContentService.AddUniqueServers(batch);
 
-            if (appended <= 0)
+            if (appended.Count == 0)
             {
                 return;
             }
 
             var updateType = isFirst ? ServerUpdateType.Reset : ServerUpdateType.Add;
 
-            _messenger.Send(new ServersUpdatedMessage(updateType, batch));
+            // Only the servers added now: one already held (a promoted one) has its row.
+            _messenger.Send(new ServersUpdatedMessage(updateType, appended));
 
             // Queue servers for ping refresh
             EnqueueServersForPing(batch).ConfigureAwait(false);
@@ -263,6 +265,7 @@ namespace DraneLix.Managers
             await _dispatcher.RunAsync(() =>
             {
                 _messenger.Send(new ServerLoadingStateMessage(false, false));
+                _messenger.Send(new StatusUpdatedMessage("Cancelled"));
             });
         }
 

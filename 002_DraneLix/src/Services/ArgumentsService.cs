@@ -18,8 +18,10 @@ namespace DraneLix.Services
                 return;
             }
             
-            foreach (var arg in args)
+            for (var i = 0; i < args.Length; i++)
             {
+                // "--connect ip:port" given as two arguments is read as one.
+                var arg = args[i].Equals("--connect", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Length ? $"{args[i]} {args[i + 1]}" : args[i];
                 if (TryParseConnectArgument(arg, out var address))
                 {
                     ServerAddress = address;

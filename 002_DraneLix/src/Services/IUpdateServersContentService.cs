@@ -10,9 +10,9 @@ public interface IUpdateServersContentService
     Task ProcessServersInBatchesAsync(List<DayZServer> pageServers, CancellationToken ct, bool isInitialReset);
     int GetTotalServersCount();
     /// <summary>
-    /// Returns how many servers were added; servers already held are not counted.
+    /// Returns the servers that were added; servers already held are left out.
     /// </summary>
-    int AddUniqueServers(IEnumerable<DayZServer> servers);
+    List<DayZServer> AddUniqueServers(IEnumerable<DayZServer> servers);
     void ClearServers();
     void UpdateFilterOptions();
     /// <summary>

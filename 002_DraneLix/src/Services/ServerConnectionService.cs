@@ -107,8 +107,8 @@ public class ServerConnectionService
             password = passwordWindow.Password;
         }
 
-        await _serverHistory.AddAsync(server.Address);
         _historyStore.Adresses.Add(server.Address);
+        await _serverHistory.AddAsync(server.Address);
         _serverStore.LaunchedServer = server;
         await _dayZLaunch.LaunchDayZ(server, password);
     }

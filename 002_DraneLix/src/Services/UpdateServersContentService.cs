@@ -81,7 +81,7 @@ namespace DraneLix.Services
                 // lambda has already finished.
                 await Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    added = AddUniqueServers(batch);
+                    added = AddUniqueServers(batch).Count;
                 });
 
                 _logger.LogInformation(
@@ -112,9 +112,9 @@ namespace DraneLix.Services
         /// Servers with a null or blank Ip are dropped, and only the first server seen for a key is
         /// kept, including repeats within the same call.
         /// </summary>
-        public int AddUniqueServers(IEnumerable<DayZServer> servers)
+        public List<DayZServer> AddUniqueServers(IEnumerable<DayZServer> servers)
         {
-            if (servers == null) return 0;
+            if (servers == null) return [];
 
             List<DayZServer> newlyAdded;
             lock (_addressLock)
@@ -138,7 +138,7 @@ namespace DraneLix.Services
                 }
             }
 
-            return newlyAdded.Count;
+            return newlyAdded;
         }
 
         /// <summary>

@@ -68,6 +68,7 @@ public partial class ServerBrowserViewModel : ObservableObject
         _messenger.Register<ServerLoadingStateMessage>(this, OnServerLoadingStateChanged);
         _messenger.Register<ServerFetchingErrorMessage>(this, OnServerFetchingError);
         _messenger.Register<ServersUpdatedMessage>(this, OnServersUpdated);
+        _messenger.Register<StatusUpdatedMessage>(this, (_, m) => StatusMessage = m.Value);
 
         ConfigureFiltersTimer();
 

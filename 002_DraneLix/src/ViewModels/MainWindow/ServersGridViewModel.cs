@@ -399,6 +399,9 @@ public partial class ServersGridViewModel : ObservableObject
         _messenger.Register<ServersUpdatedMessage>(this, OnServersChanged);
         _messenger.Register<ServersDataUpdatedMessage>(this, OnServerPingsUpdated);
         _messenger.Register<ServerLoadingProgressMessage>(this, OnServerLoadingProgress);
+        // A star clicked anywhere (grid or Home) and a join reach the rows' flags.
+        _favoriteServers.Changed += (_, _) => Application.Current.Dispatcher.InvokeAsync(UpdateRowFlags);
+        _serverHistory.Changed += (_, _) => Application.Current.Dispatcher.InvokeAsync(UpdateRowFlags);
         
         // Every change to DisplayedRows re-evaluates the overlay, so emptying the list shows it
         // again.
@@ -590,7 +593,8 @@ public partial class ServersGridViewModel : ObservableObject
         // One snapshot for the whole batch keeps the criteria fixed even if the user edits the
         // filter during the awaits.
         var filterSnapshot = CloneFilterForApply(_filterStore.CurrentFilter);
-        // Favourite and joined flags are set from these sets only when a row is created.
+        // Favourite and joined flags are set from these sets when a row is created and again by
+        // UpdateRowFlags when favourites or history change.
         var favorites = _favoriteServersStore.Favorites;
         var joinedSet = _historyStore.Adresses;
         
@@ -850,15 +854,15 @@ public partial class ServersGridViewModel : ObservableObject
 
         if (row.Favorite)
         {
-            await _favoriteServers.AddAsync(address);
             // The store set is what AddRowsAsync reads when creating rows, so later rebuilds keep
-            // the flag.
+            // the flag. It changes before the service, whose Changed handlers read it.
             _favoriteServersStore.Favorites.Add(address);
+            await _favoriteServers.AddAsync(address);
         }
         else
         {
-            await _favoriteServers.RemoveAsync(address);
             _favoriteServersStore.Favorites.Remove(address);
+            await _favoriteServers.RemoveAsync(address);
         }
 
         // A re-filter is needed only when the favourites filter is on, because only then does the
@@ -867,6 +871,19 @@ public partial class ServersGridViewModel : ObservableObject
         {
             var (v, ct) = BeginApplyFilters();
             _ = ApplyFiltersFromAllRowsAsync(v, ct);
+        }
+    }
+
+    /// <summary>
+    /// Sets every row's favourite and played-before flags from the stores, which change before
+    /// the services raise Changed.
+    /// </summary>
+    private void UpdateRowFlags()
+    {
+        foreach (var row in AllRows)
+        {
+            row.Favorite = _favoriteServersStore.Favorites.Contains(row.Address);
+            row.Joined = _historyStore.Adresses.Contains(row.Address);
         }
     }
 
