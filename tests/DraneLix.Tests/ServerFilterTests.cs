@@ -1,4 +1,6 @@
 using DraneLix.DTO;
+using DraneLix.Services;
+using DraneLix.Services.API;
 using DraneLix.Services.Filter;
 
 namespace DraneLix.Tests;
@@ -27,6 +29,14 @@ public class ServerFilterTests
         };
         var row = new ServerRow();
         row.InitAsync(server, favorite, joined).Wait();
+        return row;
+    }
+
+    private static ServerRow Mapped(string name, string addr, ushort gamePort, bool secure = true)
+    {
+        var row = new ServerRow();
+        row.InitAsync(ServerApiItemMapper.Map(new ServerApiItem { Name = name, Addr = addr, GamePort = gamePort, Secure = secure }),
+            false, false).Wait();
         return row;
     }
 
@@ -92,6 +102,25 @@ public class ServerFilterTests
         Assert.Equal(["Bravo", "Charlie"], Run(f => { f.UpdateAvailableVersions([("1.26", 2)]); f.AvailableVersions[0].IsSelected = true; }));
         Assert.Equal(["Charlie"], Run(f => { f.UpdateAvailableRegions([("EU", 2)]); f.AvailableRegions[0].IsSelected = true; f.Official = true; }));
         Assert.Equal(["Charlie"], Run(f => { f.FilterText = "char"; f.Online = true; f.Password = true; }));
+    }
+
+    [Fact]
+    public void AntiCheatFilterFollowsTheSecureValueOfTheApi()
+    {
+        List<ServerRow> rows = [Mapped("Secure", "10.0.0.1:27016", 2302), Mapped("Open", "10.0.0.2:27016", 2302, secure: false)];
+
+        Assert.Equal(["Secure"], Names(_service.Filter(rows, new Filter { AntiCheat = true })));
+    }
+
+    [Fact]
+    public void SearchByIpAndPortFindsOnlyThatServerByGameOrQueryPort()
+    {
+        List<ServerRow> rows =
+            [Mapped("Alpha", "10.0.0.1:27016", 2302), Mapped("Bravo", "10.0.0.1:27017", 2402), Mapped("Charlie", "10.0.0.2:27016", 2302)];
+
+        Assert.Equal(["Bravo"], Names(_service.Filter(rows, new Filter { FilterText = "10.0.0.1:2402" })));
+        Assert.Equal(["Alpha"], Names(_service.Filter(rows, new Filter { FilterText = "10.0.0.1:27016" })));
+        Assert.Equal(["Alpha", "Bravo"], Names(_service.Filter(rows, new Filter { FilterText = "10.0.0.1" })));
     }
 
     [Fact]

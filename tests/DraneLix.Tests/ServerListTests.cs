@@ -135,6 +135,49 @@ public class ServerListTests : IDisposable
     }
 
     [Fact]
+    public async Task PingsQueuedAfterClearBufferReachTheGrid()
+    {
+        using var responder = new UdpResponder();
+        using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var answering = Server(responder.Port);
+        var flushed = new TaskCompletionSource<int?>();
+        WeakReferenceMessenger.Default.Register<ServersDataUpdatedMessage>(_recipient, (_, m) =>
+        {
+            var s = m.UpdatedServers.FirstOrDefault(s => s.Address == answering.Address);
+            if (s is not null) flushed.TrySetResult(s.Ping);
+        });
+        var refresher = new ServerPingRefresher(NullLogger<IServerRefresher>.Instance, _content, _ping);
+        await refresher.StartAsync(CancellationToken.None);
+
+        // More than the 10 pings at once, so some are still queued when a refresh clears the buffer.
+        for (var i = 0; i < 20; i++) await refresher.QueueRefresh(Server(((IPEndPoint)silent.Client.LocalEndPoint!).Port));
+        refresher.ClearBuffer();
+        await refresher.QueueRefresh(answering);
+        var ping = await flushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await refresher.StopAsync(CancellationToken.None);
+
+        Assert.InRange(ping!.Value, 1, 998);
+    }
+
+    [Fact]
+    public async Task APingToASilentPortAfterALateReplyGivesTheTimeoutValue()
+    {
+        using var late = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        using var refresh = new CancellationTokenSource();
+        var query = late.ReceiveAsync();
+        var cancelled = _ping.GetPingAsync("127.0.0.1", ((IPEndPoint)late.Client.LocalEndPoint!).Port, refresh.Token);
+        var asked = await query.WaitAsync(TimeSpan.FromSeconds(10));
+        refresh.Cancel();
+        Assert.Equal(0, await cancelled);
+
+        // The reply comes after its ping has ended; the next ping must not take it as its own.
+        await late.SendAsync(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0x41 }, asked.RemoteEndPoint);
+
+        Assert.Equal(999, await _ping.GetPingAsync("127.0.0.1", ((IPEndPoint)silent.Client.LocalEndPoint!).Port));
+    }
+
+    [Fact]
     public async Task RefreshingOneServerStoresItsFreshDataAndPing()
     {
         using var responder = new UdpResponder();

@@ -59,6 +59,7 @@ namespace DraneLix.Services
                 Bots = item.Bots,
 
                 IsSecure = item.Secure,
+                BattleyeEnabled = item.Secure,
                 IsDedicated = item.Dedicated,
                 OS = item.OS,
 

@@ -223,6 +223,7 @@ namespace DraneLix.Services
             server.MaxPlayers = fresh.MaxPlayers;
             server.Bots = fresh.Bots;
             server.IsSecure = fresh.IsSecure;
+            server.BattleyeEnabled = fresh.BattleyeEnabled;
             server.IsDedicated = fresh.IsDedicated;
             server.OS = fresh.OS;
             server.PasswordRequired = fresh.PasswordRequired;

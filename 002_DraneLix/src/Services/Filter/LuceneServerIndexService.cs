@@ -86,6 +86,10 @@ namespace DraneLix.Services.Filter
 
             if (!string.IsNullOrWhiteSpace(server.Address))
             {
+                // "ip:port" input matches either the query address or the game address.
+                doc.Add(new StringField(FIELD_SERVER_ENDPOINT, server.Address, Field.Store.NO));
+                doc.Add(new StringField(FIELD_SERVER_ENDPOINT, server.Server.GameAddress, Field.Store.NO));
+
                 string[] addressParts = server.Address.Split(':');
                 if (addressParts.Length > 0 && !string.IsNullOrWhiteSpace(addressParts[0]))
                 {
@@ -324,14 +328,10 @@ namespace DraneLix.Services.Filter
             }
 
             // Address input is matched against the unanalysed IP/endpoint terms rather than the
-            // server name.
+            // server name; "ip:port" matches the endpoint only, not every server on that IP.
             if (IpPortRegex.IsMatch(q))
             {
                 textQuery.Add(new TermQuery(new Term(FIELD_SERVER_ENDPOINT, q)), Occur.SHOULD);
-
-                var ipPart = q.Split(':')[0];
-                textQuery.Add(new TermQuery(new Term(FIELD_SERVER_IP, ipPart)), Occur.SHOULD);
-
                 return textQuery;
             }
 

@@ -69,6 +69,7 @@ public class PingService : IDisposable
         var overallStopwatch = Stopwatch.StartNew();
         Socket? socket = null;
         byte[]? buffer = null;
+        var answered = false;
 
         try
         {
@@ -170,6 +171,7 @@ public class PingService : IDisposable
 
                 pingStopwatch.Stop();
                 overallStopwatch.Stop();
+                answered = true;
 
                 var pingMs = (int)pingStopwatch.ElapsedMilliseconds;
                 _logger.LogTrace("[Ping #{PingId}] ✓ Response received: {Size} bytes, ping={Ping}ms (total: {Total}ms) - {Host}:{Port}", 
@@ -253,9 +255,10 @@ public class PingService : IDisposable
             // Возвращаем сокет в пул
             if (socket != null)
             {
-                // Runs on every exit, including timeout and error, so the socket is reused however
-                // the ping ended.
-                ReturnSocket(socket);
+                // Only a socket that got its reply is reused. After a timeout, cancel or error a
+                // late reply may still arrive, and the next ping would read it as its own.
+                if (answered) ReturnSocket(socket);
+                else socket.Dispose();
             }
         }
     }

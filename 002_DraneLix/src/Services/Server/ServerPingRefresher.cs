@@ -102,6 +102,8 @@ public class ServerPingRefresher : IServerRefresher, IHostedService
     {
         _buffer.Clear();
         _dispatcher.ClearQueue();
+        // The dropped items will never start, so nothing is waiting any more.
+        Interlocked.Exchange(ref queueCounter, 0);
     }
 
     #endregion
