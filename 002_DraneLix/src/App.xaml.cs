@@ -48,6 +48,14 @@ public partial class App : Application
             var loading = HostApp.Services.GetRequiredService<ILoadingWindowService>();
             await loading.OpenAsync();
 
+            // Steam starts before the settings load, so a first start takes the game folder from
+            // Steam. A failed start leaves no retry timer beside the Steam gate; the host below
+            // starts the runtime again.
+            var steam = HostApp.Services.GetRequiredService<Services.Steamworks.SteamRuntime>();
+            await steam.StartAsync(default);
+            if (!steam.IsReady)
+                await steam.StopAsync(default);
+
             var startup = HostApp.Services.GetRequiredService<IStartupManager>();
             var nickname = await startup.BeforeUiSpawn();
             // No nickname (or the Steam gate refused), or the user closed the loading window.

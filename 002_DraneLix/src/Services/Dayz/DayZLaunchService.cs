@@ -67,6 +67,7 @@ public class DayZLaunchService
             if (s.NoPause) args.Add("-nopause");
             if (s.WindowMode) args.Add("-window");
             if (s.ScriptDebug) args.Add("-scriptDebug");
+            args.AddRange(s.AdditionalParameters.Split(' ', StringSplitOptions.RemoveEmptyEntries));
             args.Add($"-connect={server.Ip}:{server.GamePort}:{server.QueryPort}");
             // Double quotes are removed from the password so it cannot end the quoted argument
             // early. The quotes around the argument keep spaces intact.
@@ -127,6 +128,7 @@ public class DayZLaunchService
             if (s.WindowMode) args.Add("-window");
             if (s.ScriptDebug) args.Add("-scriptDebug");
             if (s.DiscordWidget) args.Add("-discord");
+            args.AddRange(s.AdditionalParameters.Split(' ', StringSplitOptions.RemoveEmptyEntries));
 
             var nickname = NicknameRules.Normalize(s.Nickname);
             if (!NicknameRules.IsValid(nickname))

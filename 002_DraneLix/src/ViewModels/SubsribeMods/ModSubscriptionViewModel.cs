@@ -150,6 +150,8 @@ namespace DraneLix.ViewModels.SubsribeMods
 
                 LoadingMessage = GetLocalizedString("ModSubscription_Loading_FetchingMods", idsList.Count);
                 Mods.Clear();
+                // The view model is a singleton: the previous dialog's download state is reset too.
+                UpdateDownloadProgress();
                 // Null marks the total as not yet known while sizes load. An empty id list is
                 // known to total 0.
                 TotalSize = idsList.Count == 0 ? 0L : null;
@@ -390,10 +392,11 @@ namespace DraneLix.ViewModels.SubsribeMods
         [RelayCommand]
         private async Task SubscribeAllAsync()
         {
-            // Проверяем, что есть моды для подписки
+            // Проверяем, что есть моды для подписки или загрузки: уже подписанные, но не
+            // установленные моды загружаются в фазе 2, как и остальные
             var unsubscribedMods = Mods.Where(m => !m.IsSubscribed).ToList();
 
-            if (unsubscribedMods.Count == 0)
+            if (Mods.Count == 0)
             {
                 return;
             }
