@@ -41,4 +41,24 @@ public class ModsFilterTests
 
         Assert.Equal([smallInstalled, downloading], shown);
     }
+
+    [Fact]
+    public void TagsOfTheListedModsAreOfferedAndATickedTagFiltersTheListAgain()
+    {
+        WorkshopItem map = new() { PublishedFileId = 1, Tags = ["Map", "Mod"] };
+        WorkshopItem weapons = new() { PublishedFileId = 2, Tags = ["Weapons", "mod"] };
+        var filter = new ModsFilter();
+        filter.UpdateAvailableTags(new[] { map, weapons }.SelectMany(m => m.Tags));
+        Assert.Equal(["Map", "Mod", "Weapons"], filter.AvailableTags.Select(t => t.Name));
+
+        var changed = new List<string?>();
+        filter.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        filter.AvailableTags[2].IsSelected = true;
+        using var index = new LuceneModsIndexService();
+
+        Assert.Equal([nameof(ModsFilter.AvailableTags)], changed);
+        Assert.Equal([weapons], new ModsFilterService(index).Filter([map, weapons], filter));
+        filter.UpdateAvailableTags(["Weapons", "Map"]);
+        Assert.Equal(["Weapons"], filter.GetSelectedTags());
+    }
 }

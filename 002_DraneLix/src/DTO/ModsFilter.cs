@@ -59,6 +59,21 @@ public partial class ModsFilter : ObservableObject
     }
 
     /// <summary>
+    /// Lists the given tags once each, ignoring case, in name order; a ticked tag that is still
+    /// listed stays ticked. Ticking or unticking a tag raises AvailableTags, so the list is
+    /// filtered again.
+    /// </summary>
+    public void UpdateAvailableTags(IEnumerable<string> tags)
+    {
+        var selected = GetSelectedTags();
+        AvailableTags.ClearAndAddRange(tags
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Order(StringComparer.OrdinalIgnoreCase)
+            .Select(t => new FilterItem(t, selected.Contains(t, StringComparer.OrdinalIgnoreCase),
+                onSelectionChanged: () => OnPropertyChanged(nameof(AvailableTags)))));
+    }
+
+    /// <summary>
     /// Assigns properties, not fields, so every change raises a notification. Tags are deselected
     /// in place and the collection itself is kept.
     /// </summary>

@@ -294,8 +294,7 @@ public sealed class ModsManager : IModsManager, IDisposable
 
     private Task ExecuteLockTask(Func<CancellationToken, Task> task, CancellationToken ct)
     {
-        task(ct);
-        return Task.CompletedTask;
+        return task(ct);
     }
 
     public void Dispose()

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DraneLix.DTO;
+using DraneLix.Managers;
 using DraneLix.Services.stores;
 using DraneLix.Services.Steamworks;
 using DraneLix.Windows;
@@ -19,6 +20,7 @@ namespace DraneLix.ViewModels
         private readonly ModStore _modStore;
         private readonly ModsFilterStore _filterStore;
         private readonly ISteamWorkshopService _workshop;
+        private readonly IModsManager _modsManager;
 
         public ModsFilter Filter => _filterStore.Filter;
 
@@ -99,11 +101,12 @@ namespace DraneLix.ViewModels
 
         public bool CanRemoveSelected => !IsBusy && SelectedModsCount > 0;
 
-        public ModsFiltersViewModel(ModStore modStore, ModsFilterStore filterStore, ISteamWorkshopService workshop)
+        public ModsFiltersViewModel(ModStore modStore, ModsFilterStore filterStore, ISteamWorkshopService workshop, IModsManager modsManager)
         {
             _modStore = modStore;
             _filterStore = filterStore;
             _workshop = workshop;
+            _modsManager = modsManager;
 
             // Items already in the store never raise CollectionChanged, so they are hooked here by
             // hand.
@@ -235,6 +238,8 @@ namespace DraneLix.ViewModels
             UpdatedLast7DCount = items.Count(x => x.TimeUpdated >= now.AddDays(-7));
             UpdatedLast30DCount = items.Count(x => x.TimeUpdated >= now.AddDays(-30));
             UpdatedThisYearCount = items.Count(x => x.TimeUpdated.Year == now.Year);
+
+            _filterStore.Filter.UpdateAvailableTags(items.SelectMany(x => x.Tags));
         }
 
         [RelayCommand]
@@ -256,19 +261,9 @@ namespace DraneLix.ViewModels
             {
                 IsRefreshing = true;
 
-                var subs = await _workshop.GetLocalSubscriptionsWithDetailsAsync(50);
-                await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    // Each Add raises CollectionChanged and recomputes stats once per item.
-                    _modStore.WorkshopItems.Clear();
-                    foreach (var it in subs)
-                    {
-                        _modStore.WorkshopItems.Add(it);
-                    }
-                    // Runs after repopulation so the removal selection drops ids that are no
-                    // longer listed.
-                    _modStore.PruneSelectionToExistingItems();
-                });
+                // The manager reloads the subscriptions and the local mod folders, prunes the
+                // removal selection and re-indexes the mods for search.
+                await _modsManager.LoadMods(true);
             }
             catch
             {

@@ -26,6 +26,8 @@ public partial class ModsGridViewModel : ObservableObject
     private readonly IModsManager _modsManager;
     private readonly SettingsStore _settingsStore;
     private readonly SettingsService _settingsService;
+    // Ids of the mods the manager reports in an operation; their Install and Delete are disabled.
+    private readonly HashSet<ulong> _modsInOperation = [];
 
     [ObservableProperty] private ulong _deletingModId;
 
@@ -63,6 +65,13 @@ public partial class ModsGridViewModel : ObservableObject
         _messenger.Register<ModDownloadProgressMessage>(
             this,
             OnSteamWorkshopServiceDownloadProgress);
+        _messenger.Register<ModOperationStateMessage>(this, (_, m) =>
+        {
+            if (m.IsInOperation) _modsInOperation.Add(m.PublishedFileId);
+            else _modsInOperation.Remove(m.PublishedFileId);
+            InstallModCommand.NotifyCanExecuteChanged();
+            DeleteModCommand.NotifyCanExecuteChanged();
+        });
     }
     
     public async Task VisibilityChanged(bool isVisible)
@@ -227,7 +236,7 @@ public partial class ModsGridViewModel : ObservableObject
     /// Several installs may run at once, so InstallingModId holds only the most recently started
     /// one.
     /// </summary>
-    [RelayCommand(AllowConcurrentExecutions = true)]
+    [RelayCommand(AllowConcurrentExecutions = true, CanExecute = nameof(CanRunModOperation))]
     private async Task InstallMod(WorkshopItem? item)
     {
         if (item is null)
@@ -290,7 +299,7 @@ public partial class ModsGridViewModel : ObservableObject
         catch { }
     }
     
-    [RelayCommand(AllowConcurrentExecutions = true)]
+    [RelayCommand(AllowConcurrentExecutions = true, CanExecute = nameof(CanRunModOperation))]
     private async Task DeleteModAsync(WorkshopItem? item)
     {
         if (item is null)
@@ -310,6 +319,9 @@ public partial class ModsGridViewModel : ObservableObject
             DeletingModId = 0;
         }
     }
+
+    private bool CanRunModOperation(WorkshopItem? item) =>
+        item is null || !_modsInOperation.Contains(item.PublishedFileId);
 
     /// <summary>
     /// Swaps in a freshly loaded item at the same row. Selection follows by reference so the detail

@@ -1,5 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Messaging;
 using DraneLix.DTO;
+using DraneLix.Messages;
 using DraneLix.Services.stores;
 using DraneLix.Services.Steamworks;
 
@@ -15,11 +17,15 @@ public partial class ModsToolbarViewModel  : ObservableObject
 
     public ModsToolbarViewModel(
         ModStore imodStore,
-        ISteamWorkshopService workshopService)
+        ISteamWorkshopService workshopService,
+        IMessenger messenger)
     {
         ImodStore = imodStore;
         
         imodStore.WorkshopItems.CollectionChanged += (_, _) => WorkshopItemsOnCollectionChanged();
+        // The manager's message after an install, delete or refresh recounts too, since an
+        // install changes the item's flags in place.
+        messenger.Register<ModsUpdatedMessage>(this, (_, _) => WorkshopItemsOnCollectionChanged());
     }
     
     /// <summary>
