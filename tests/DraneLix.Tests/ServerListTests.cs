@@ -26,6 +26,7 @@ public class ServerListTests : IDisposable
     private readonly FakeApi _api = new();
     private readonly ApiServersService _apiService;
     private readonly ServerStore _store = new();
+    private readonly SettingsStore _settings = new() { Settings = Settings.Defaults() };
     private readonly PingService _ping = new(NullLogger<PingService>.Instance);
     private readonly UpdateServersContentService _content;
     private readonly StrongReferenceMessenger _messenger = new();
@@ -61,6 +62,29 @@ public class ServerListTests : IDisposable
         var last = progress.Last();
         Assert.Equal((false, 100, 2, 2, 4), (last.IsActive, last.Percent, last.ProcessedPages, last.TotalPages, last.ServersLoaded));
         Assert.Equal("", Assert.Single(errors).ErrorText);
+    }
+
+    [Fact]
+    public async Task LaterPagesAreFetchedByQueryThreadsWorkersAtOnce()
+    {
+        _settings.Settings.QueryThreads = 5;
+        var inFlight = 0;
+        var allFiveAtOnce = new TaskCompletionSource();
+        _api.Respond = async (request, _) =>
+        {
+            var page = PageOf(request);
+            if (page > 1)
+            {
+                if (Interlocked.Increment(ref inFlight) == 5) allFiveAtOnce.TrySetResult();
+                await Task.WhenAny(allFiveAtOnce.Task, Task.Delay(TimeSpan.FromSeconds(2)));
+                Interlocked.Decrement(ref inFlight);
+            }
+            return await Json(Page(page, 6, Item($"10.0.{page}.1:27016")));
+        };
+
+        await NewLoader().LoadServers();
+
+        Assert.True(allFiveAtOnce.Task.IsCompleted);
     }
 
     [Fact]
@@ -216,7 +240,7 @@ public class ServerListTests : IDisposable
     /// </summary>
     private ServersLoaderService NewLoader()
     {
-        var loader = new ServersLoaderService(new NewServerFetcher(_apiService),
+        var loader = new ServersLoaderService(new NewServerFetcher(_apiService, _settings),
             NullLogger<IServersLoaderService>.Instance, new DescriptionTagService(new TagParser()));
         _ = new ServerLoadingManager(NullLogger<ServerLoadingManager>.Instance, loader, null!, _content, _messenger,
             new ServerPingRefresher(NullLogger<IServerRefresher>.Instance, _content, _ping));

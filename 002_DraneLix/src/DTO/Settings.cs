@@ -6,15 +6,19 @@ namespace DraneLix.DTO;
 
 /// <summary>
 /// The launcher settings. SettingsService stores each property as a string under its own name.
-/// Only Language raises PropertyChanged; the initialisers are the defaults.
+/// Language and the four launch options the top bar toggles in place raise PropertyChanged; the
+/// initialisers are the defaults.
 /// </summary>
 public partial class Settings : ObservableObject
 {
 	public string GameClientPath { get; set; } = string.Empty;
-	public bool NoSplash { get; set; } = true;
-	public bool NoBenchmark { get; set; } = true;
+	[ObservableProperty]
+	private bool _noSplash = true;
+	[ObservableProperty]
+	private bool _noBenchmark = true;
 	public bool NoPause { get; set; }
-	public bool WindowMode { get; set; }
+	[ObservableProperty]
+	private bool _windowMode;
 	public bool ScriptDebug { get; set; }
 	public string AdditionalParameters { get; set; } = string.Empty;
 	public ObservableCollection<string> AdditionalMods { get; set; } = new();
@@ -25,7 +29,8 @@ public partial class Settings : ObservableObject
 	public List<string> DisabledLocalMods { get; set; } = new();
 
 	public string Nickname { get; set; } = string.Empty;
-	public bool DisableBattlEye { get; set; }
+	[ObservableProperty]
+	private bool _disableBattlEye;
 	public bool RunAsAdmin { get; set; }
 	public bool DiscordWidget { get; set; } = true;
 

@@ -133,6 +133,10 @@ public sealed class StartupManager : IStartupManager
         await _settingsLoader.Initialize();
         // Settings must be loaded before this point, because the language choice and the Discord
         // widget check below read _settingsStore.Settings.
+
+        // The launcher renders in software from here on when the setting asks for it.
+        if (_settingsStore.Settings?.DisableUiHardwareAcceleration == true)
+            System.Windows.Media.RenderOptions.ProcessRenderMode = System.Windows.Interop.RenderMode.SoftwareOnly;
         _loadingWindowService.SetProgress(35);
 
         // 4) Установка локализации

@@ -188,12 +188,18 @@ public static class ExternalLink
                     return false;
             }
 
+            // Steam web pages open in the Steam client when the setting asks for it.
+            var target = uri.AbsoluteUri;
+            var store = App.HostApp?.Services?.GetService(typeof(Services.stores.SettingsStore)) as Services.stores.SettingsStore;
+            if (isWeb && GetDisplayText(uri) == "STEAM" && store?.Settings?.UseSteamClientInsteadWebBrowser == true)
+                target = "steam://openurl/" + target;
+
             // UseShellExecute passes the URI to its default handler instead of running it as an
             // executable. Process.Start may return null; using tolerates that, and disposing only
             // releases the handle.
             using var process = Process.Start(new ProcessStartInfo
             {
-                FileName = uri.AbsoluteUri,
+                FileName = target,
                 UseShellExecute = true
             });
 

@@ -45,6 +45,12 @@ public partial class MainWindow : Window
         IsVisibleChanged += (_, _) => _background.UpdatePlayback(this, BackgroundVideoA, BackgroundVideoB);
         Closing += OnClosing;
         Closed += (_, _) => _tray.DisposeTrayIcon();
+        // Clicks that no control takes (empty parts of the window) drag it when the setting is on.
+        MouseLeftButtonDown += (_, e) =>
+        {
+            if (_settingsStore.Settings?.WindowDragFromAnywhere == true)
+                WindowChromeHelper.DragMoveIfPressed(this, e);
+        };
 
         // Null values mean "from the settings": the coordinator falls back to SettingsStore.
         messenger.Register<BackgroundChangedMessage>(this, (_, m) => _background.ApplyOverrideAndReload(

@@ -2,11 +2,12 @@ using System.Collections.Concurrent;
 using System.Threading.Channels;
 using DraneLix.DTO;
 using DraneLix.Services.API;
+using DraneLix.Services.stores;
 using DraneLix.utils;
 
 namespace DraneLix.Services.Server;
 
-public class NewServerFetcher(ApiServersService apiServersService) : IServersFetcher, IDisposable {
+public class NewServerFetcher(ApiServersService apiServersService, SettingsStore settingsStore) : IServersFetcher, IDisposable {
     private int _pagesDone;
     private CancellationTokenSource? _pollCts;
 
@@ -29,8 +30,9 @@ public class NewServerFetcher(ApiServersService apiServersService) : IServersFet
     public string? LastErrorMessage { get; private set; }
 
     /// <summary>
-    /// The start page is fetched first to learn TotalPages, and the rest are queued for three
-    /// workers. For example, startPage 1 with TotalPages 5 queues pages 2 to 5.
+    /// The start page is fetched first to learn TotalPages, and the rest are queued for QueryThreads
+    /// workers (3 before settings load). For example, startPage 1 with TotalPages 5 queues pages 2
+    /// to 5.
     /// </summary>
     public async Task StartServersPollingAsync(int startPage = 1, CancellationToken ct = default) {
         OnPollingStateChanged?.Invoke(true);
@@ -42,7 +44,7 @@ public class NewServerFetcher(ApiServersService apiServersService) : IServersFet
         var pageChannel = Channel.CreateUnbounded<int>();
         var pool = new ChannelWorkerPool<int>(
             pageChannel.Reader,
-            3,
+            settingsStore.Settings?.QueryThreads ?? 3,
             FetchServersTask,
             HandleError);
 

@@ -16,6 +16,7 @@ using DraneLix.Managers.VMManagers;
 using DraneLix.Messages;
 using DraneLix.Services;
 using DraneLix.Services.Dayz;
+using DraneLix.Services.Social;
 using DraneLix.Services.stores;
 using DraneLix.Services.Steamworks;
 using DraneLix.utils;
@@ -39,6 +40,7 @@ public partial class MainViewModel : ObservableObject
 
     private readonly IAutoСonnectManager _autoСonnectManager;
     private readonly DayZLaunchService _dayZLaunchService;
+    private readonly DiscordLanguageRefresher _discordLanguageRefresher;
     private readonly IDiscordManager _discordManager;
     private readonly IMainWindowLanguageManager _languageManager;
     private readonly ILastServerRestoreManager _lastServerRestoreManager;
@@ -131,6 +133,7 @@ public partial class MainViewModel : ObservableObject
     public MainViewModel(
         SettingsService settingsService,
         SettingsStore settingsStore,
+        DiscordLanguageRefresher discordLanguageRefresher,
         ServerStore serverStore,
         ServerBrowserViewModel serverBrowserViewModel,
         ServerConnectionService serverConnectionService,
@@ -148,6 +151,7 @@ public partial class MainViewModel : ObservableObject
     {
         _settingsService = settingsService;
         _settingsStore = settingsStore;
+        _discordLanguageRefresher = discordLanguageRefresher;
         _serverStore = serverStore;
         ServerBrowser = serverBrowserViewModel;
         _serverConnectionService = serverConnectionService;
@@ -385,6 +389,8 @@ public partial class MainViewModel : ObservableObject
         {
             AttachObservedSettings(_settingsStore.Settings);
             UpdateSelectedLanguageFromStore();
+            // The top-bar launch options bind to CurrentSettings, so they show the new object.
+            OnPropertyChanged(nameof(CurrentSettings));
         });
     }
 
@@ -417,6 +423,7 @@ public partial class MainViewModel : ObservableObject
             UpdateSelectedLanguageFromStore();
             LocalizationTick++;
             RefreshTopBarLocalization();
+            _discordLanguageRefresher.RefreshLanguage();
         });
     }
 
@@ -747,13 +754,14 @@ public partial class MainViewModel : ObservableObject
 
     private void HandleDayzProcessStateChanged(bool value)
     {
-        // The launched server is cleared on exit, so the activity update below only happens while
-        // the game is running.
+        // The launched server is cleared on exit, so the presence is then the main-window one.
         if (!value)
             _serverStore.LaunchedServer = null;
 
         if (_serverStore.LaunchedServer != null)
             _discordManager.UpdateDiscordActivity(_serverStore.LaunchedServer);
+        else
+            _discordManager.UpdateDiscordActivity();
     }
 
     private void ServerAvailabilityChanged(object recipient, ServerAvailabilityChangedMessage message)

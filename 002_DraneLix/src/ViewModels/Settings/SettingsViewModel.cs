@@ -11,6 +11,7 @@ using CommunityToolkit.Mvvm.Input;
 using DraneLix.DTO;
 using DraneLix.Services;
 using DraneLix.Services.stores;
+using DraneLix.Services.Social;
 using DraneLix.Messages;
 using CommunityToolkit.Mvvm.Messaging;
 using DraneLix.Utils;
@@ -44,6 +45,7 @@ namespace DraneLix.ViewModels.Settings
         private readonly ISettingsService _settingsService;
         private readonly SettingsStore _settingsStore;
         private readonly CustomBackgroundService _customBackgroundService;
+        private readonly IDiscordWidgetService _discordWidgetService;
         private DTO.Settings? _observedSettings;
         private bool _suppressStoreLanguageSync;
         private readonly System.Windows.Threading.DispatcherTimer _autoSaveTimer;
@@ -86,6 +88,12 @@ namespace DraneLix.ViewModels.Settings
         {
             // IsNicknameInvalid is computed, so it needs an explicit notification.
             OnPropertyChanged(nameof(IsNicknameInvalid));
+        }
+
+        partial void OnDiscordWidgetChanged(bool value)
+        {
+            // Off clears the Discord presence at once, on sets it; the debounced save follows.
+            _discordWidgetService.SetEnabled(value);
         }
 
         [RelayCommand]
@@ -174,12 +182,14 @@ namespace DraneLix.ViewModels.Settings
             ISettingsService settingsService,
             IFolderPicker folderPicker,
             SettingsStore settingsStore,
-            CustomBackgroundService customBackgroundService)
+            CustomBackgroundService customBackgroundService,
+            IDiscordWidgetService discordWidgetService)
         {
             _settingsService = settingsService;
             _folderPicker = folderPicker;
             _settingsStore = settingsStore;
             _customBackgroundService = customBackgroundService;
+            _discordWidgetService = discordWidgetService;
             RefreshBackgroundModeOptions();
             // Background priority lets the save tick wait behind input and rendering work.
             _autoSaveTimer = new System.Windows.Threading.DispatcherTimer(System.Windows.Threading.DispatcherPriority.Background)
@@ -255,7 +265,7 @@ namespace DraneLix.ViewModels.Settings
             if (_observedSettings != null)
             {
                 // An empty property name makes PropertyChangedEventManager deliver every property
-                // change. The handler filters for Language itself. The weak subscription keeps the
+                // change. The handler picks the ones it follows. The weak subscription keeps the
                 // settings object from holding this view model alive.
                 System.ComponentModel.PropertyChangedEventManager.RemoveHandler(_observedSettings, ObservedSettingsOnPropertyChanged, string.Empty);
             }
@@ -274,6 +284,14 @@ namespace DraneLix.ViewModels.Settings
             if (e.PropertyName == nameof(DTO.Settings.Language))
             {
                 SyncLanguageFromStore();
+            }
+            // The top bar toggles these in place: the page shows them, so its next save keeps them.
+            else if (sender is DTO.Settings s)
+            {
+                NoSplash = s.NoSplash;
+                NoBenchmark = s.NoBenchmark;
+                WindowMode = s.WindowMode;
+                DisableBattlEye = s.DisableBattlEye;
             }
         }
 
@@ -515,8 +533,10 @@ namespace DraneLix.ViewModels.Settings
                 BackgroundMode = BackgroundMode,
                 CustomBackgroundPath = CustomBackgroundPath,
 
-                // Set by the mods grid, not on this page: carried over so a save keeps it.
+                // Set by the mods grid and the main window, not on this page: carried over so a save
+                // keeps them.
                 DisabledLocalMods = _settingsStore.Settings?.DisabledLocalMods ?? new(),
+                WindowIsMaximized = _settingsStore.Settings?.WindowIsMaximized ?? false,
             };
 
             // A non-empty text field wins over the AdditionalMods collection, and collection-only
