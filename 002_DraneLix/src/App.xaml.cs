@@ -64,7 +64,8 @@ public partial class App : Application
 
             // Built before MainViewModel, whose constructor allows the crosshair, and before the
             // Mods page, so that Workshop download progress reaches the status bar from the start.
-            HostApp.Services.GetRequiredService<CrosshairViewModel>();
+            // The saved crosshair (overlay and hotkey) is loaded here, once.
+            await HostApp.Services.GetRequiredService<CrosshairViewModel>().LoadAsync();
             HostApp.Services.GetRequiredService<IModsManager>();
 
             var mainWindow = HostApp.Services.GetRequiredService<MainWindow>();

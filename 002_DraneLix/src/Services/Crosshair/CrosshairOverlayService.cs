@@ -43,8 +43,8 @@ public sealed class CrosshairOverlayService : ICrosshairOverlayService, IDisposa
 			{
 				_overlay = new CrosshairOverlayWindow();
 				_overlay.Show();
-				// Positioning happens only when the window is created or re-shown. A TargetMonitor
-				// change while visible is not applied here.
+				// Positioning happens when the window is created or re-shown; a TargetMonitor
+				// change while visible is applied by UpdateCrosshair.
 				_overlay.PositionOnMonitor(config.TargetMonitor);
 			}
 			else if (!_overlay.IsVisible)
@@ -91,6 +91,7 @@ public sealed class CrosshairOverlayService : ICrosshairOverlayService, IDisposa
 		{
 			if (_overlay != null && _overlay.IsVisible)
 			{
+				_overlay.PositionOnMonitor(config.TargetMonitor);
 				_overlay.RenderCrosshair(config);
 			}
 		}, System.Windows.Threading.DispatcherPriority.Render);

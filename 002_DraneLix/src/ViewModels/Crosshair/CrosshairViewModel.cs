@@ -232,14 +232,9 @@ public partial class CrosshairViewModel : ObservableObject
         var config = await _settingsService.LoadAsync();
         ApplyConfigToVm(config);
 
-        // ApplyConfigToVm suppresses the IsEnabled hook, so a saved enabled state has to show the
-        // overlay here.
-        if (config.IsEnabled)
-        {
-            _overlayService.Show(config);
-        }
-
-        RegisterCurrentHotkey();
+        // ApplyConfigToVm keeps the on/off state, so the saved one is set here; its hook shows the
+        // overlay when it was saved enabled.
+        IsEnabled = config.IsEnabled;
 
         // Load custom presets
         var customPresets = await _settingsService.LoadCustomPresetsAsync();
@@ -555,10 +550,9 @@ public partial class CrosshairViewModel : ObservableObject
         _suppressUpdate = true;
         try
         {
-            // With the flag set, OnIsEnabledChanged does not show or hide the overlay, and
-            // OnToggleHotkeyChanged does not register the new key. Callers that need either must
-            // do it themselves, as LoadAsync does.
-            IsEnabled = cfg.IsEnabled;
+            // IsEnabled is not taken from the config: the on/off state the user has is kept. With
+            // the flag set, OnToggleHotkeyChanged does not register the new key; that is done
+            // once below.
             ShowCross = cfg.ShowCross;
             LineLength = cfg.LineLength;
             LineWidth = cfg.LineWidth;
@@ -628,6 +622,8 @@ public partial class CrosshairViewModel : ObservableObject
         // its own, so it is raised here.
         OnPropertyChanged(nameof(CustomImageFileName));
         PreviewInvalidated?.Invoke();
+        // The key that is shown is the key that is hooked.
+        RegisterCurrentHotkey();
     }
 
     /// <summary>
@@ -824,8 +820,8 @@ public partial class CrosshairViewModel : ObservableObject
         // while a config is being applied.
         OnPropertyChanged(nameof(ToggleHotkeyDisplay));
         if (_suppressUpdate) return;
-        // Only when the user sets a key does it get registered again; keys applied from a config
-        // are registered only by LoadAsync.
+        // A key the user sets is registered here; keys applied from a config are registered by
+        // ApplyConfigToVm.
         RegisterCurrentHotkey();
         DebounceSave();
     }

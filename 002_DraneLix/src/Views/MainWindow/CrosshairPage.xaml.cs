@@ -13,7 +13,6 @@ namespace DraneLix.Views.MainWindow
 {
     public partial class CrosshairPage : UserControl
     {
-        private bool _loadStarted;
         private readonly CrosshairViewModel _vm;
         private bool _renderPending;
 
@@ -58,18 +57,11 @@ namespace DraneLix.Views.MainWindow
             SchedulePreviewRender();
         }
 
-        private async void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        private void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // Only becoming visible triggers the first load and a redraw.
+            // Only becoming visible triggers a redraw. The saved crosshair is loaded at start
+            // (App.OnStartup).
             if (!IsVisible) return;
-            if (!_loadStarted)
-            {
-                _loadStarted = true;
-                // _loadStarted is set before the await, so another visibility change during
-                // loading cannot start a second load. Load errors are swallowed and the preview
-                // still renders.
-                try { await _vm.LoadAsync(); } catch { }
-            }
             SchedulePreviewRender();
         }
 
