@@ -83,9 +83,9 @@ public partial class App : Application
         catch (Exception ex)
         {
             _logger.LogCritical(ex, "CRITICAL: Failed to start application");
-            HostApp.Services.GetRequiredService<ErrorWindowService>().Show(ex, "Application Startup");
-            // Exit code 1 marks a failed start; base.OnStartup below still runs after this.
-            Shutdown(1);
+            // Exit code 1 marks a failed start. The shutdown waits until the user closes the error
+            // window (a shutdown closes every window); base.OnStartup below still runs after this.
+            HostApp.Services.GetRequiredService<ErrorWindowService>().Show(ex, "Application Startup", () => Shutdown(1));
         }
 
         base.OnStartup(e);

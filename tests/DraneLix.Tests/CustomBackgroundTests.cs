@@ -1,4 +1,5 @@
 using DraneLix.Services;
+using DraneLix.Utils;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace DraneLix.Tests;
@@ -41,5 +42,14 @@ public class CustomBackgroundTests : IDisposable
         File.WriteAllText(source, "text");
 
         Assert.Null(await _service.ImportBackgroundAsync(source));
+    }
+
+    [Fact]
+    public void VideoAndImageModesFindTheShippedPlaceholder()
+    {
+        var placeholder = (new Uri(Path.Combine(AppContext.BaseDirectory, "Assets", "Fon.png")), false, false);
+
+        Assert.Equal(placeholder, BackgroundVideoSource.ResolveBackground(BackgroundVideoSource.ModeDefaultImage, null));
+        Assert.Equal(placeholder, BackgroundVideoSource.ResolveBackground(BackgroundVideoSource.ModeDefaultVideo, null));
     }
 }

@@ -25,15 +25,16 @@ namespace DraneLix.Services.WindowServices
 
         /// <summary>
         /// An AggregateException is reduced to its first flattened inner exception, so the report
-        /// names the real error.
+        /// names the real error. <paramref name="closed"/> runs once the window (or the fallback
+        /// message box) is closed.
         /// </summary>
-        public void Show(Exception ex, string? context = null)
+        public void Show(Exception ex, string? context = null, Action? closed = null)
         {
             var report = ErrorReport.FromException(Unwrap(ex), context);
-            Show(report);
+            Show(report, closed);
         }
 
-        public void Show(ErrorReport report)
+        public void Show(ErrorReport report, Action? closed = null)
         {
             var app = Application.Current;
             // With no Application nothing is shown, and nothing is logged either.
@@ -44,6 +45,7 @@ namespace DraneLix.Services.WindowServices
             if (Interlocked.Exchange(ref _isShowing, 1) == 1)
             {
                 SafeLog(report);
+                closed?.Invoke();
                 return;
             }
 
@@ -64,6 +66,7 @@ namespace DraneLix.Services.WindowServices
                     };
 
                     wnd.DataContext = vm;
+                    if (closed != null) wnd.Closed += (_, _) => closed();
 
                     var owner = FindOwnerWindow(wnd);
                     if (owner is not null)
@@ -90,6 +93,7 @@ namespace DraneLix.Services.WindowServices
                             MessageBoxImage.Error);
                     }
                     catch { }
+                    closed?.Invoke();
                 }
                 finally
                 {

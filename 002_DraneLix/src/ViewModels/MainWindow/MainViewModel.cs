@@ -15,6 +15,7 @@ using DraneLix.Managers;
 using DraneLix.Managers.VMManagers;
 using DraneLix.Messages;
 using DraneLix.Services;
+using DraneLix.Services.API;
 using DraneLix.Services.Dayz;
 using DraneLix.Services.stores;
 using DraneLix.Services.Steamworks;
@@ -47,6 +48,7 @@ public partial class MainViewModel : ObservableObject
     private readonly INewsManager _newsManager;
     private readonly IPromotedServersManager _promotedServersManager;
     private readonly ServerConnectionService _serverConnectionService;
+    private readonly IServerHealthChecker _serverHealthChecker;
     private readonly ServerStore _serverStore;
     private readonly SettingsService _settingsService;
     private readonly SettingsStore _settingsStore;
@@ -137,6 +139,7 @@ public partial class MainViewModel : ObservableObject
         DayZLaunchService dayZLaunchService,
         ILogger<MainViewModel> logger,
         ISteamRuntime steamRuntime,
+        IServerHealthChecker serverHealthChecker,
         IPromotedServersManager promotedServersManager,
         INewsManager newsManager,
         IMainWindowLanguageManager languageManager,
@@ -154,6 +157,7 @@ public partial class MainViewModel : ObservableObject
         _dayZLaunchService = dayZLaunchService;
         _logger = logger;
         _steamRuntime = steamRuntime;
+        _serverHealthChecker = serverHealthChecker;
         _promotedServersManager = promotedServersManager;
         _newsManager = newsManager;
         _languageManager = languageManager;
@@ -216,6 +220,8 @@ public partial class MainViewModel : ObservableObject
 
         _messenger.Register<DayzProcessStateChangedMessage>(this, DayzProcessStateChanged);
         _messenger.Register<ServerAvailabilityChangedMessage>(this, ServerAvailabilityChanged);
+        // The check started before this view model existed, so its current state is read here.
+        IsServerReady = _serverHealthChecker.IsServerAvailable();
         _messenger.Register<SteamReadyStateChangedMessage>(this, SteamReadyStateChanged);
         _messenger.Register<ModDownloadProgressMessage>(this, OnWorkshopDownloadProgress);
         _messenger.Register<PopularServersUpdatedMessage>(this, OnPopularServersUpdated);
