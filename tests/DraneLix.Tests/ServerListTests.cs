@@ -20,7 +20,10 @@ namespace DraneLix.Tests;
 /// joined as the container joins them. ServerLoadingManager.LoadServers begins on the WPF
 /// dispatcher, so a load starts at the call it makes, ServersLoaderService.LoadServers, with the
 /// manager subscribed to the loader as in the program.
+/// The pings are timed on the wall clock, so this class runs alone, not beside other tests.
 /// </summary>
+[CollectionDefinition(nameof(ServerListTests), DisableParallelization = true)]
+[Collection(nameof(ServerListTests))]
 public class ServerListTests : IDisposable
 {
     private readonly FakeApi _api = new();
@@ -167,7 +170,7 @@ public class ServerListTests : IDisposable
         await bothSent.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await refresher.StopAsync(CancellationToken.None);
 
-        Assert.InRange(sent[answering.Address]!.Value, 1, 998);
+        AssertMeasured(sent[answering.Address]);
         Assert.Equal(999, sent[unanswered.Address]);
         Assert.Equal(sent[answering.Address], answering.Ping);
         Assert.Equal(999, unanswered.Ping);
@@ -195,7 +198,7 @@ public class ServerListTests : IDisposable
         var ping = await flushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
         await refresher.StopAsync(CancellationToken.None);
 
-        Assert.InRange(ping!.Value, 1, 998);
+        AssertMeasured(ping);
     }
 
     [Fact]
@@ -240,7 +243,7 @@ public class ServerListTests : IDisposable
 
         Assert.Same(stored, sent);
         Assert.Equal(42, stored.Players);
-        Assert.InRange(stored.Ping!.Value, 1, 998);
+        AssertMeasured(stored.Ping);
         Assert.Null(await _apiService.GetServerAsync("127.0.0.1:1"));
     }
 
@@ -311,6 +314,13 @@ public class ServerListTests : IDisposable
         var received = new ConcurrentQueue<T>();
         _messenger.Register<T>(received, (_, m) => received.Enqueue(m));
         return received;
+    }
+
+    // A reply gives the time it took, under the 2000 ms receive timeout; 999 is the timeout value.
+    private static void AssertMeasured(int? ping)
+    {
+        Assert.InRange(ping!.Value, 1, 1999);
+        Assert.NotEqual(999, ping);
     }
 
     private static DayZServer Server(int queryPort) =>
