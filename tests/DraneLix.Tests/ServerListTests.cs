@@ -22,8 +22,8 @@ namespace DraneLix.Tests;
 /// manager subscribed to the loader as in the program.
 /// The pings are timed on the wall clock, so this class runs alone, not beside other tests.
 /// </summary>
-[CollectionDefinition(nameof(ServerListTests), DisableParallelization = true)]
-[Collection(nameof(ServerListTests))]
+[CollectionDefinition("Wall clock", DisableParallelization = true)]
+[Collection("Wall clock")]
 public class ServerListTests : IDisposable
 {
     private readonly FakeApi _api = new();
