@@ -34,6 +34,23 @@ public class FileLoggingTests : IDisposable
         Assert.DoesNotContain("below the level", current + ReadShared(Path.Combine(_dir, "launcher.1.log")));
     }
 
+    [Fact]
+    public void LoggingGoesOnAfterTheFileWasLocked()
+    {
+        var logFile = Path.Combine(_dir, "launcher.log");
+        var lockStream = new FileStream(logFile, FileMode.Create, FileAccess.Write, FileShare.None);
+        using var provider = new RotatingFileLoggerProvider(logFile);
+        var logger = provider.CreateLogger("Tests");
+        logger.LogInformation("while locked");
+        Thread.Sleep(300);
+        lockStream.Dispose();
+
+        logger.LogInformation("after the lock");
+        WaitForText(logFile, "after the lock");
+
+        Assert.Contains("after the lock", ReadShared(logFile));
+    }
+
     /// <summary>
     /// The provider writes on its own thread, and the file may be missing while it rotates.
     /// </summary>

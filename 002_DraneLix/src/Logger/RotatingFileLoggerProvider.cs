@@ -71,31 +71,47 @@ namespace DraneLix.Logger
 
             try
             {
-                writer = new StreamWriter(_currentLogFile, true) { AutoFlush = true };
-
                 // Blocks until a message arrives; cancelling ends the loop with
                 // OperationCanceledException.
                 foreach (var message in _logQueue.GetConsumingEnumerable(_cts.Token))
                 {
-                    // Check if rotation needed
-                    int messageBytes = Encoding.UTF8.GetByteCount(message) + Environment.NewLine.Length;
-
-                    // Rotation happens before the write, so a line never pushes the file past the
-                    // limit. The size counts UTF-8 bytes plus the newline, e.g. "abc" on Windows
-                    // is 3 + 2 = 5.
-                    if (_currentFileSize + messageBytes > _maxFileSizeBytes)
+                    try
                     {
-                        // The writer holds the file open, so it is closed before the file is
-                        // renamed, and a new writer is opened on the fresh file afterwards.
-                        await writer.DisposeAsync();
-                        RotateLogFiles();
-                        _currentLogFile = GetCurrentLogFile();
-                        _currentFileSize = 0;
-                        writer = new StreamWriter(_currentLogFile, true) { AutoFlush = true };
-                    }
+                        writer ??= new StreamWriter(_currentLogFile, true) { AutoFlush = true };
 
-                    await writer.WriteLineAsync(message);
-                    _currentFileSize += messageBytes;
+                        // Check if rotation needed
+                        int messageBytes = Encoding.UTF8.GetByteCount(message) + Environment.NewLine.Length;
+
+                        // Rotation happens before the write, so a line never pushes the file past the
+                        // limit. The size counts UTF-8 bytes plus the newline, e.g. "abc" on Windows
+                        // is 3 + 2 = 5.
+                        if (_currentFileSize + messageBytes > _maxFileSizeBytes)
+                        {
+                            // The writer holds the file open, so it is closed before the file is
+                            // renamed, and a new writer is opened on the fresh file afterwards.
+                            await writer.DisposeAsync();
+                            RotateLogFiles();
+                            _currentLogFile = GetCurrentLogFile();
+                            _currentFileSize = 0;
+                            writer = new StreamWriter(_currentLogFile, true) { AutoFlush = true };
+                        }
+
+                        await writer.WriteLineAsync(message);
+                        _currentFileSize += messageBytes;
+                    }
+                    catch (Exception ex)
+                    {
+                        Console.WriteLine($"Error writing logs: {ex.Message}");
+                        try
+                        {
+                            writer?.Dispose();
+                        }
+                        catch
+                        {
+                            // Ignore
+                        }
+                        writer = null;
+                    }
                 }
             }
             catch (OperationCanceledException)
