@@ -66,6 +66,18 @@ public class PromotedServersTests : IDisposable
     }
 
     [Fact]
+    public async Task APromotedServerWithEightyToOneHundredTwentySevenPlayersIsNotAddedAgainAsAFiller()
+    {
+        // Only 10.0.0.1 (promoted, 100 players) and 10.0.0.10 are loaded, so fillers are sought.
+        foreach (var s in _store.Servers.Skip(1).Take(8).ToList()) _store.Servers.Remove(s);
+        _store.Servers[0].Players = 100;
+
+        await _manager.LoadPopularServers(ServerListMode.Popular);
+
+        Assert.Equal(["10.0.0.1:27016"], _lists.Last().Servers.Select(s => s.Address));
+    }
+
+    [Fact]
     public async Task FavouritesAndHistoryListTheirServers()
     {
         await _manager.ToggleFavoriteAsync(_store.Servers[2]);

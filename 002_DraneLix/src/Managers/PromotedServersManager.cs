@@ -255,7 +255,7 @@ namespace DraneLix.Managers
             {
                 var random = new Random();
                 int count = PopularServersCount - promotedSelection.Count;
-                var booster = snapshot.Where(x => x.Players >= 80 && x.Players <= 127).ToList();
+                var booster = snapshot.Where(x => x.Players >= 80 && x.Players <= 127 && !promotedSelection.Contains(x)).ToList();
                 for (int i = 0; i < booster.Count; i++)
                 {
                     // The bound is i + 1 so that j can equal i; each ordering is then equally
