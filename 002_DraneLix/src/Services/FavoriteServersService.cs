@@ -76,7 +76,9 @@ namespace DraneLix.Services
                 // The in-memory set changes before the database write. Changed fires only when the
                 // set actually changed and while _gate is still held, so a handler that blocks on
                 // another call here never gets the gate.
-                if (_addresses.Add(address))
+                bool added;
+                lock (_addresses) added = _addresses.Add(address);
+                if (added)
                 {
                     await _repo.AddAsync(address);
                     Changed?.Invoke(this, EventArgs.Empty);
@@ -95,7 +97,9 @@ namespace DraneLix.Services
             await _gate.WaitAsync();
             try
             {
-                if (_addresses.Remove(address))
+                bool removed;
+                lock (_addresses) removed = _addresses.Remove(address);
+                if (removed)
                 {
                     await _repo.RemoveByAddressAsync(address);
                     Changed?.Invoke(this, EventArgs.Empty);
@@ -119,12 +123,12 @@ namespace DraneLix.Services
             {
                 if (_addresses.Contains(address))
                 {
-                    _addresses.Remove(address);
+                    lock (_addresses) _addresses.Remove(address);
                     await _repo.RemoveByAddressAsync(address);
                 }
                 else
                 {
-                    _addresses.Add(address);
+                    lock (_addresses) _addresses.Add(address);
                     await _repo.AddAsync(address);
                 }
 
