@@ -11,6 +11,7 @@ namespace DraneLix.Services
     {
         private readonly LuceneModIndexService _luceneModService;
         private readonly LuceneServerIndexService _luceneServerService;
+        private readonly object _serverIndexLock = new object();
 
         public FilterService(
             LuceneModIndexService luceneModService,
@@ -24,13 +25,16 @@ namespace DraneLix.Services
         {
             // The list is materialised once, so the index and the filter see the same snapshot.
             var allServersList = allServers.ToList();
-            _luceneServerService.IndexServers(allServersList);
-
             HashSet<string>? foundIds = null;
-            if (!string.IsNullOrWhiteSpace(filter.FilterText))
+            lock (_serverIndexLock)
             {
-                var searchResults = _luceneServerService.SearchServers(filter.FilterText);
-                foundIds = new HashSet<string>(searchResults);
+                _luceneServerService.IndexServers(allServersList);
+
+                if (!string.IsNullOrWhiteSpace(filter.FilterText))
+                {
+                    var searchResults = _luceneServerService.SearchServers(filter.FilterText);
+                    foundIds = new HashSet<string>(searchResults);
+                }
             }
 
             HashSet<string>? selectedMaps = null;
@@ -57,7 +61,7 @@ namespace DraneLix.Services
                 if (selectedMaps != null && !selectedMaps.Contains(server.Map))
                     return false;
 
-                if (selectedRegions != null && !selectedRegions.Contains(server.Region.ToString()))
+                if (selectedRegions != null && !selectedRegions.Contains($"{server.Region}"))
                     return false;
 
                 if (filter.Favourite && !server.Favorite)
@@ -105,18 +109,26 @@ namespace DraneLix.Services
         public List<ServerRow> FindServersByMod(IEnumerable<ServerRow> allServers, ulong workshopId)
         {
             var allServersList = allServers.ToList();
-            _luceneServerService.IndexServers(allServersList);
-            var foundIds = _luceneServerService.FindServersByMod(workshopId);
-            var foundIdsSet = new HashSet<string>(foundIds);
+            HashSet<string> foundIdsSet;
+            lock (_serverIndexLock)
+            {
+                _luceneServerService.IndexServers(allServersList);
+                var foundIds = _luceneServerService.FindServersByMod(workshopId);
+                foundIdsSet = new HashSet<string>(foundIds);
+            }
             return allServersList.Where(s => foundIdsSet.Contains(s.Address.ToString())).ToList();
         }
 
         public List<ServerRow> FindServersByModName(IEnumerable<ServerRow> allServers, string modName)
         {
             var allServersList = allServers.ToList();
-            _luceneServerService.IndexServers(allServersList);
-            var foundIds = _luceneServerService.FindServersByModName(modName);
-            var foundIdsSet = new HashSet<string>(foundIds);
+            HashSet<string> foundIdsSet;
+            lock (_serverIndexLock)
+            {
+                _luceneServerService.IndexServers(allServersList);
+                var foundIds = _luceneServerService.FindServersByModName(modName);
+                foundIdsSet = new HashSet<string>(foundIds);
+            }
             return allServersList.Where(s => foundIdsSet.Contains(s.Address.ToString())).ToList();
         }
 
