@@ -3,7 +3,7 @@ namespace DraneLix.Services
     /// <summary>
     /// A no-op: OpenAsync completes at once without doing anything.
     /// </summary>
-    public class InfoService : IInfoService
+    public partial class InfoService : IInfoService
     {
         public Task OpenAsync(CancellationToken ct = default)
         {
