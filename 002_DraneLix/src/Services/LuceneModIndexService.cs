@@ -148,9 +148,9 @@ namespace DraneLix.Services
             if (string.IsNullOrWhiteSpace(name))
                 return string.Empty;
 
-            // Only ASCII letters and digits survive; all other characters become spaces, so
-            // "Café-Mod" ends up as "caf mod".
-            var cleaned = Regex.Replace(name, @"[^a-zA-Z0-9\s]", " ");
+            // Only letters (of any script), combining marks and digits survive; all other
+            // characters become spaces, so "Café-Mod" ends up as "café mod".
+            var cleaned = Regex.Replace(name, @"[^\p{L}\p{M}\p{N}\s]", " ");
             cleaned = Regex.Replace(cleaned, @"\s+", " ");
             cleaned = cleaned.Trim().ToLowerInvariant();
 
