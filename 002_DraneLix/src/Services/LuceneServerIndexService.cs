@@ -120,8 +120,8 @@ namespace DraneLix.Services
             {
                 new StringField(FIELD_SERVER_ID, server.Address, Field.Store.YES),
                 new TextField(FIELD_SERVER_NAME, server.Name ?? string.Empty, Field.Store.YES) { Boost = 3.0f },
-                new StringField(FIELD_SERVER_MAP, server.Map ?? string.Empty, Field.Store.YES),
-                new StringField(FIELD_SERVER_REGION, server.Region ?? string.Empty, Field.Store.YES),
+                new StringField(FIELD_SERVER_MAP, (server.Map ?? string.Empty).ToLowerInvariant(), Field.Store.YES),
+                new StringField(FIELD_SERVER_REGION, (server.Region ?? string.Empty).ToLowerInvariant(), Field.Store.YES),
                 new Int32Field(FIELD_SERVER_PLAYERS, server.Server.Players, Field.Store.YES),
                 new Int32Field(FIELD_SERVER_MAX_PLAYERS, server.MaxPlayers, Field.Store.YES),
                 new Int32Field(FIELD_MOD_COUNT, server.Server.Mods?.Count ?? 0, Field.Store.YES),
