@@ -26,11 +26,12 @@ public class ModInstallService : IModInstallService, IDisposable
             // The shared source is replaced only after a cancel. CancelCurrent therefore stops
             // whatever install is running, and the next install starts uncancelled.
             var cts = ResetCts();
+            using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cts.Token, ct);
 
             // 1. Подписка
-            await _steamWorkshopService.SubscribeWorkshopItemAsync(fileId, cts.Token);
+            await _steamWorkshopService.SubscribeWorkshopItemAsync(fileId, linkedCts.Token);
             // Download starts only after the subscription call completes.
-            await _steamWorkshopService.DownloadWorkshopItemAsync(fileId, cts.Token);
+            await _steamWorkshopService.DownloadWorkshopItemAsync(fileId, linkedCts.Token);
 
         }
         catch (OperationCanceledException)
