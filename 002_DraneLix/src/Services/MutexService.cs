@@ -19,7 +19,7 @@ namespace DraneLix.Services
 
         private Thread? _mutexThread;
         private CancellationTokenSource? _cts;
-        private Mutex? _mutex;
+        private System.Threading.Mutex? _mutex;
         private bool _createdNew;
 
         public MutexService(MutexCommandHandler commandHandler)
@@ -32,7 +32,7 @@ namespace DraneLix.Services
         /// </summary>
         public void StartMutex()
         {
-            _mutex = new Mutex(
+            _mutex = new System.Threading.Mutex(
                 initiallyOwned: true,
                 name: "Global\\DraneLix_Mutex",
                 out _createdNew);
