@@ -128,6 +128,7 @@ namespace DraneLix.Services
                 buffer = _bufferPool.Rent(4096);
 
                 _logger.LogTrace("[Ping #{PingId}] Waiting for response (timeout: {Timeout}ms)...", pingId, _receiveTimeoutMs);
+                bool replied = false;
 
                 try
                 {
@@ -141,6 +142,7 @@ namespace DraneLix.Services
                     {
                         var receiveResult = await socket.ReceiveFromAsync(buffer, SocketFlags.None, endPoint, timeoutCts.Token);
                         received = receiveResult.ReceivedBytes;
+                        replied = true;
                     }
                     catch (OperationCanceledException) when (!ct.IsCancellationRequested)
                     {
@@ -203,9 +205,10 @@ namespace DraneLix.Services
                 finally
                 {
                     // Nulling after the return stops the outer catch blocks from handing the same
-                    // buffer or socket back to its pool a second time.
+                    // buffer or socket back to its pool a second time. A socket that got no reply is
+                    // disposed so a late datagram cannot be read by a later ping.
                     if (buffer != null) { _bufferPool.Return(buffer, clearArray: false); buffer = null; }
-                    if (socket != null) { ReturnSocket(socket); socket = null; }
+                    if (socket != null) { if (replied) ReturnSocket(socket); else socket.Dispose(); socket = null; }
                 }
             }
             catch (OperationCanceledException)
@@ -246,7 +249,6 @@ namespace DraneLix.Services
                 ReceiveTimeout = _receiveTimeoutMs,
                 SendTimeout = _sendTimeoutMs
             };
-            socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
             return socket;
         }
 
