@@ -290,8 +290,6 @@ public class PingService : IDisposable
             SendTimeout = _sendTimeoutMs
         };
 
-        newSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, true);
-
         return newSocket;
     }
 
