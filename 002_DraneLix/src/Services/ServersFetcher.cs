@@ -998,6 +998,8 @@ public class ServersFetcher : IDisposable
                     batchNumber++;
 
                     var batch = pages.Skip(i).Take(batchSize).Where(p => !processedPages.Contains(p)).ToList();
+                    if (batch.Count == 0)
+                        continue;
                     _logger.LogInformation(
                         "[StartServersPollingInternal] Batch #{BatchNum}: Loading pages {StartPage}-{EndPage} (processed: {CachedCount})",
                         batchNumber, batch.First(), batch.Last(), processedPages.Count);
@@ -1011,8 +1013,8 @@ public class ServersFetcher : IDisposable
                     {
                         var (rangeStart, rangeEnd) = ranges[worker];
 
-                        var startPageIndex = batch.First() + rangeStart;
-                        var endPageIndex = batch.First() + rangeEnd;
+                        var startPageIndex = batch.First() + rangeStart - 1;
+                        var endPageIndex = batch.First() + rangeEnd - 1;
 
                         // A worker whose computed range falls outside the batch's first and last
                         // page is not started.
@@ -1299,7 +1301,7 @@ public class ServersFetcher : IDisposable
 
                 break;
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
                 throw;
             }
