@@ -52,7 +52,7 @@ namespace DraneLix.Services
 
         public Task<bool> ShowSubscribeDialogAsync(IEnumerable<ulong>? missingModIds, System.Windows.Window? owner = null)
         {
-            return Task.Run(() => ShowSubscribeDialog(missingModIds, owner));
+            return System.Windows.Application.Current.Dispatcher.InvokeAsync(() => ShowSubscribeDialog(missingModIds, owner)).Task;
         }
 
         public bool EnsureModsInstalled(IEnumerable<ulong>? requiredModIds, IEnumerable<ulong>? installedModIds, System.Windows.Window? owner = null)
@@ -72,7 +72,7 @@ namespace DraneLix.Services
 
         public Task<bool> EnsureModsInstalledAsync(IEnumerable<ulong>? requiredModIds, IEnumerable<ulong>? installedModIds, System.Windows.Window? owner = null)
         {
-            return Task.Run(() => EnsureModsInstalled(requiredModIds, installedModIds, owner));
+            return System.Windows.Application.Current.Dispatcher.InvokeAsync(() => EnsureModsInstalled(requiredModIds, installedModIds, owner)).Task;
         }
     }
 }
