@@ -53,8 +53,8 @@ namespace DraneLix.Services
 
         public async Task ProcessServersInBatchesAsync(List<DayZServer> pageServers, CancellationToken ct, bool isInitialReset)
         {
-            // Returns without doing anything for a null list and also for a one-server page.
-            if (pageServers == null || pageServers.Count <= 1) return;
+            // Returns without doing anything for a null or empty list.
+            if (pageServers == null || pageServers.Count == 0) return;
 
             var batches = ToBatches(pageServers, PingBatchSize).ToList();
             var totalBatches = batches.Count;
@@ -336,6 +336,7 @@ namespace DraneLix.Services
             // Picks servers with no ping yet or a ping of 0 that have an Ip and a positive
             // QueryPort.
             var serversToPing = servers
+                .Where(s => s != null)
                 .Where(s => s?.Ping == null || s.Ping == 0)
                 .Where(s => !string.IsNullOrWhiteSpace(s.Ip) && s.QueryPort > 0)
                 .ToList();
