@@ -34,9 +34,9 @@ public class ModStore {
     }
 
     public void ClearSelectedForRemoval(IEnumerable<ulong> ids) {
-        // A set passed in is reused as is. Any other sequence is deduplicated, so duplicate ids
-        // are harmless.
-        var idSet = ids as ISet<ulong> ?? new HashSet<ulong>(ids);
+        // A set passed in is reused as is, unless it is the store's own set, which is copied.
+        // Any other sequence is deduplicated, so duplicate ids are harmless.
+        var idSet = ids is ISet<ulong> s && !ReferenceEquals(s, _selectedForRemovalIds) ? s : new HashSet<ulong>(ids);
         if (idSet.Count == 0) return;
 
         var changed = false;
