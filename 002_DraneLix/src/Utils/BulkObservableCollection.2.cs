@@ -57,7 +57,7 @@ namespace DraneLix.Utils
             if (_itemIndexMap.TryGetValue(item, out int existingIndex))
             {
                 // Обновляем существующий элемент
-                UpdateItemAt(existingIndex, item);
+                SetItem(existingIndex, item);
                 // An equal item replaces the existing one in place and nothing is inserted, so Add
                 // of a duplicate never changes Count.
                 return;
@@ -124,6 +124,12 @@ namespace DraneLix.Utils
         {
             _itemIndexMap.Clear();
             base.ClearItems();
+        }
+
+        protected override void MoveItem(int oldIndex, int newIndex)
+        {
+            base.MoveItem(oldIndex, newIndex);
+            RebuildIndexMap();
         }
 
         /// <summary>
