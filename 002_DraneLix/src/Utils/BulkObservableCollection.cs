@@ -56,7 +56,7 @@ public class BulkObservableCollection<T> : ObservableCollection<T>
         // ignored.
         if (_itemIndexMap.TryGetValue(item, out var existingIndex))
         {
-            UpdateItemAt(existingIndex, item);
+            SetItem(existingIndex, item);
             return;
         }
 
@@ -85,7 +85,7 @@ public class BulkObservableCollection<T> : ObservableCollection<T>
             _itemIndexMap.Remove(oldItem);
             base.RemoveItem(index);
             // Removing the slot at index moves later items down by one.
-            UpdateItemAt(existingIndex > index ? existingIndex - 1 : existingIndex, item);
+            base.SetItem(existingIndex > index ? existingIndex - 1 : existingIndex, item);
             RebuildIndexMap();
             return;
         }
@@ -107,6 +107,12 @@ public class BulkObservableCollection<T> : ObservableCollection<T>
     {
         _itemIndexMap.Clear();
         base.ClearItems();
+    }
+
+    protected override void MoveItem(int oldIndex, int newIndex)
+    {
+        base.MoveItem(oldIndex, newIndex);
+        RebuildIndexMap();
     }
 
     public void AddRange(IEnumerable<T> items)
@@ -131,6 +137,7 @@ public class BulkObservableCollection<T> : ObservableCollection<T>
                 else
                 {
                     Items.Add(item);
+                    _itemIndexMap[item] = Items.Count - 1;
                 }
             }
             RebuildIndexMap();
