@@ -141,7 +141,7 @@ public static class ExternalLink
     /// Владелец модального диалога подтверждения.
     /// Параметр может быть null для неродительских контекстов (страницы/привязка).
     /// </param>
-    /// <param name="confirmBeforeOpen">True — запрашивать подтверждение перед открытием http(s)-ссылки. Если false, открывается без предупреждения.
+    /// <param name="confirmBeforeOpen">True — запрашивать подтверждение перед открытием ссылки. Если false, открывается без предупреждения.
     /// Ссылки на файлы (file:, UNC) открываются только после подтверждения.</param>
     /// <returns>true, если предупреждение было согласовано и попытка открытия была выполнена без исключения запуска приложения.</returns>
     public static bool TryOpen(string? url, System.Windows.Window? owner = null, bool confirmBeforeOpen = false)
@@ -169,8 +169,8 @@ public static class ExternalLink
             var isFile = uri.IsFile || uri.IsUnc;
 
             // File and UNC links always need confirmation, whatever confirmBeforeOpen says; other
-            // non-web schemes never do.
-            if ((confirmBeforeOpen && isWeb) || isFile)
+            // schemes need it when confirmBeforeOpen is set.
+            if (confirmBeforeOpen || isFile)
             {
                 var warning = new ExternalLinkWarningWindow(uri.AbsoluteUri);
                 if (owner != null)

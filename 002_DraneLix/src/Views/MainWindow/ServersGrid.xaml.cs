@@ -229,8 +229,7 @@ public partial class ServersGrid : UserControl
     {
         try
         {
-            // Shows the confirmation dialog first; only http and https links are opened, and the
-            // result is not used.
+            // Shows the confirmation dialog first, for any scheme; the result is not used.
             DraneLix.utils.ExternalLink.TryOpen(e.Uri, Window.GetWindow(this), confirmBeforeOpen: true);
         }
         finally
