@@ -26,4 +26,24 @@ public class PriorityDispatcherTests
 
         Assert.Equal([1, 3, 5], handled);
     }
+
+    [Fact]
+    public async Task WorkerGoesOnAfterAHandlerThrows()
+    {
+        var done = new TaskCompletionSource();
+        using var dispatcher = new PriorityDispatcher<string>(
+            handler: (item, ct) =>
+            {
+                if (item == "1") throw new InvalidOperationException();
+                done.SetResult();
+                return Task.CompletedTask;
+            },
+            prioritySelector: int.Parse) { MaxConcurrency = 1 };
+
+        dispatcher.Write("1");
+        dispatcher.Write("2");
+        dispatcher.Start();
+
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+    }
 }

@@ -57,6 +57,10 @@ public class PriorityDispatcher<T>(Func<T, CancellationToken, Task> handler, Fun
             {
                 continue;
             }
+            catch (Exception)
+            {
+                continue;
+            }
             finally
             {
                 linkedCts.Dispose();
