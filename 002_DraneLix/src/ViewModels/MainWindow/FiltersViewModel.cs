@@ -540,13 +540,19 @@ namespace DraneLix.ViewModels.MainWindow
             if (_filter.Favourite && !server.Favorite)
                 return false;
 
+            if (_filter.Joined && !_historyStore.Adresses.Contains(server.Server.Address))
+                return false;
+
+            if (_filter.Official && !server.Server.Official)
+                return false;
+
             if (_filter.Online && server.Server.Players <= 0)
                 return false;
 
             if (_filter.Password && server.Server.PasswordRequired)
                 return false;
 
-            if (_filter.Modded && server.Server.Mods.Count <= 0)
+            if (_filter.Modded && (server.Server.Mods?.Count ?? 0) <= 0)
                 return false;
 
             if (_filter.FirstPerson)
