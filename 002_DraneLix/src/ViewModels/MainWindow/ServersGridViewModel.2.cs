@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Data;
@@ -33,6 +34,7 @@ public partial class ServersGridViewModel : ObservableObject
     private readonly ServerHistoryService _serverHistory;
     private readonly ServersFetcher _serversFetcher;
     private readonly object _processingLock = new();
+    private readonly SemaphoreSlim _updateLock = new(1, 1);
     private readonly ServerStore _serverStore;
 
     private string currentSortProperty = "Players";
@@ -84,7 +86,7 @@ public partial class ServersGridViewModel : ObservableObject
         
         _logger.LogInformation("ServersGridViewModel initialized");
         // The initial build is not awaited, so construction finishes before any rows exist.
-        _ = RebuildRowsAsync(_serverStore.Servers);
+        _ = RunSerializedAsync(() => RebuildRowsAsync(_serverStore.Servers));
     }
 
     public BulkObservableCollection<ServerRow> ServerRows { get; } = new();
@@ -167,8 +169,11 @@ public partial class ServersGridViewModel : ObservableObject
         var (type, servers) = message.Value;
 
         _logger.LogInformation("Servers update received: {Type} ({Count} servers)", type, servers.Count());
+        // A Reset rebuilds from the store as it is now, though it may wait behind an earlier update;
+        // servers stored after this message come in their own Add.
+        var storeServers = type == ServerUpdateType.Reset ? _serverStore.Servers.ToList() : [];
 
-        Application.Current.Dispatcher.Invoke(async () =>
+        Application.Current.Dispatcher.Invoke(() => RunSerializedAsync(async () =>
         {
             IsProcessingUpdate = true;
             IsLoading = true;
@@ -182,8 +187,8 @@ public partial class ServersGridViewModel : ObservableObject
                         LoadingMessage = "Resetting servers...";
                         // Handlers are detached from the servers currently in the store before
                         // their rows are rebuilt.
-                        UnsubscribeItems(_serverStore.Servers);
-                        await RebuildRowsAsync(_serverStore.Servers);
+                        UnsubscribeItems(storeServers);
+                        await RebuildRowsAsync(storeServers);
                         break;
 
                     case ServerUpdateType.Remove:
@@ -212,7 +217,24 @@ public partial class ServersGridViewModel : ObservableObject
                 IsLoading = false;
                 ProgressMessage = "";
             }
-        });
+        }));
+    }
+
+    private async Task RunSerializedAsync(Func<Task> action)
+    {
+        await _updateLock.WaitAsync();
+        try
+        {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Server rows update failed");
+        }
+        finally
+        {
+            _updateLock.Release();
+        }
     }
 
     private void RemoveRows(IEnumerable<DayZServer> servers)
@@ -340,7 +362,7 @@ public partial class ServersGridViewModel : ObservableObject
     [RelayCommand]
     private async Task ToggleFavorite()
     {
-        if (_serverStore.selectedServer != null)
+        if (_serverStore.selectedServer != null && SelectedServer != null)
         {
             // The row is flipped first, so the grid shows the new state before the service call
             // completes.
@@ -357,6 +379,7 @@ public partial class ServersGridViewModel : ObservableObject
             else
             {
                 await _favoriteServers.RemoveAsync(_serverStore.selectedServer.Address);
+                _favoriteServersStore.Favorites.Remove(_serverStore.selectedServer.Address);
             }
         }
     }
@@ -379,7 +402,9 @@ public partial class ServersGridViewModel : ObservableObject
         // rebuild begins.
         DisplayedRows.Clear();
 
-        _ = RebuildRowsAsync(_serverStore.Servers);
+        // The store is read now, so a rebuild that waits does not take in servers whose Add follows.
+        var storeServers = _serverStore.Servers.ToList();
+        _ = RunSerializedAsync(() => RebuildRowsAsync(storeServers));
     }
 
     [RelayCommand]
