@@ -83,6 +83,8 @@ public partial class ServersGridViewModel : ObservableObject
 
     // Object for reference locking during processing
     private readonly object _processingLock = new object();
+    // Row updates and rebuilds run one at a time, so one never clears rows another is appending.
+    private readonly SemaphoreSlim _updateLock = new(1, 1);
     
     // Cache for quick server lookup by Ip:QueryPort
     private readonly Dictionary<string, ServerRow> _serverRowsByKey = new();
@@ -419,7 +421,7 @@ public partial class ServersGridViewModel : ObservableObject
         
         _logger.LogInformation("ServersGridViewModel initialized");
         // The initial build is not awaited, so the constructor returns before any rows exist.
-        _ = RebuildRowsAsync(_serverStore.Servers);
+        _ = RunSerializedAsync(() => RebuildRowsAsync(_serverStore.Servers));
     }
     
     public bool IsProcessingUpdate
@@ -467,12 +469,15 @@ public partial class ServersGridViewModel : ObservableObject
         // The list is materialized before dispatching so the UI-thread work does not enumerate the
         // sender's sequence.
         var serversList = servers.ToList();
+        // A Reset rebuilds from the store as it is now, though it may wait behind an earlier update;
+        // servers stored after this message come in their own Add.
+        var storeServers = type == ServerUpdateType.Reset ? _serverStore.Servers.ToList() : [];
         
         _logger.LogInformation("Servers update received: {Type} ({Count} servers)", type, serversList.Count);
         
-        // With an async lambda, Invoke returns when the lambda first awaits, not when the update
-        // completes.
-        Application.Current.Dispatcher.Invoke(async () =>
+        // Invoke returns when the update first awaits, not when it completes; a later update
+        // waits in RunSerializedAsync until this one is done.
+        Application.Current.Dispatcher.Invoke(() => RunSerializedAsync(async () =>
         {
             // Both are set so the overlay shows at once, before the next UpdateLoadingState runs.
             IsProcessingUpdate = true;
@@ -489,7 +494,7 @@ public partial class ServersGridViewModel : ObservableObject
                         
                         // Handlers are detached from the store's current servers before the rows
                         // are rebuilt from that same list.
-                        UnsubscribeItems(_serverStore.Servers);
+                        UnsubscribeItems(storeServers);
                         
                         // Clear rows cache
                         lock (_rowCacheLock)
@@ -500,7 +505,7 @@ public partial class ServersGridViewModel : ObservableObject
                         // The counter restarts with the new row set, because old rows and their
                         // cache keys are gone.
                         TotalPingsUpdated = 0;
-                        await RebuildRowsAsync(_serverStore.Servers);
+                        await RebuildRowsAsync(storeServers);
                         break;
                     }
                     
@@ -542,7 +547,24 @@ public partial class ServersGridViewModel : ObservableObject
                     LoadingProgress = 0;
                 }
             }
-        });
+        }));
+    }
+
+    private async Task RunSerializedAsync(Func<Task> action)
+    {
+        await _updateLock.WaitAsync();
+        try
+        {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Server rows update failed");
+        }
+        finally
+        {
+            _updateLock.Release();
+        }
     }
 
     #endregion
@@ -633,12 +655,16 @@ public partial class ServersGridViewModel : ObservableObject
         AllRows.AddRange(rows);
 
         // Apply the current filter to the new rows in chunks.
+        var addVersion = Volatile.Read(ref _applyFilterVersion);
 
         foreach (var chunk in rows.Chunk(300))
         {
             // Rows are filtered in chunks of 300 (1000 rows give 300, 300, 300 and 100), so
             // ServerRows grows step by step; DisplayedRows is left to the caller's Sort.
             var visibleInChunk = await _filterService.FilterServersAsync(chunk, filterSnapshot);
+            // A filter pass started meanwhile rebuilds ServerRows from AllRows, new rows included.
+            if (addVersion != Volatile.Read(ref _applyFilterVersion))
+                break;
             ServerRows.AddRange(visibleInChunk);
             _logger.LogInformation(
                 "Added {Count} new rows",
