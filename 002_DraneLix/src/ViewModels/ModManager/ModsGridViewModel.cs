@@ -309,14 +309,15 @@ public partial class ModsGridViewModel : ObservableObject
         try
         {
             await _modsManager.Delete(item);
-            await RefreshRowAsync(DeletingModId);
+            await RefreshRowAsync(item.PublishedFileId);
         }
         catch (Exception)
         {
         }
         finally
         {
-            DeletingModId = 0;
+            if (DeletingModId == item.PublishedFileId)
+                DeletingModId = 0;
         }
     }
 
