@@ -32,4 +32,16 @@ public class ModsMessagesTests
         messenger.Send(new ModsUpdatedMessage(ModsUpdateType.Replace));
         Assert.True(toolbar is { InstalledModsCount: 1, TotalSizeBytes: 100 });
     }
+
+    [Fact]
+    public void ToolbarBuiltAfterTheModsLoadedCountsThem()
+    {
+        var store = new ModStore();
+        store.WorkshopItems.Add(new WorkshopItem { PublishedFileId = 1, IsSubscribed = true, IsInstalled = true, FileSize = 100 });
+        store.WorkshopItems.Add(new WorkshopItem { PublishedFileId = 2, IsSubscribed = true, IsInstalled = true, IsOutdated = true, FileSize = 50 });
+
+        var toolbar = new ModsToolbarViewModel(store, null!, new WeakReferenceMessenger());
+
+        Assert.True(toolbar is { InstalledModsCount: 1, OutdatedModsCount: 1, TotalSizeBytes: 100 });
+    }
 }

@@ -23,6 +23,7 @@ public partial class ModsToolbarViewModel  : ObservableObject
         ImodStore = imodStore;
         
         imodStore.WorkshopItems.CollectionChanged += (_, _) => WorkshopItemsOnCollectionChanged();
+        WorkshopItemsOnCollectionChanged();
         // The manager's message after an install, delete or refresh recounts too, since an
         // install changes the item's flags in place.
         messenger.Register<ModsUpdatedMessage>(this, (_, _) => WorkshopItemsOnCollectionChanged());
