@@ -302,6 +302,7 @@ namespace DraneLix.ViewModels
             var newId = item.PublishedFileId;
 
             CancellationTokenSource? oldCts = null;
+            CancellationTokenSource cts;
 
             lock (_installSync)
             {
@@ -314,7 +315,8 @@ namespace DraneLix.ViewModels
 
                 // The new source replaces the old one inside the lock. The old one is cancelled
                 // and disposed after the lock is released.
-                _installCts = new CancellationTokenSource();
+                cts = new CancellationTokenSource();
+                _installCts = cts;
                 InstallingModId = newId;
             }
 
@@ -325,7 +327,7 @@ namespace DraneLix.ViewModels
                     try { oldCts.Cancel(); } catch { }
                     oldCts.Dispose();
                 }
-                var ct = _installCts.Token;
+                var ct = cts.Token;
 
                 await workshop.SubscribeWorkshopItemAsync(newId, ct);
                 await workshop.DownloadWorkshopItemAsync(newId, ct);
@@ -344,7 +346,7 @@ namespace DraneLix.ViewModels
                 // was superseded or cancelled by a delete leaves the newer state alone.
                 lock (_installSync)
                 {
-                    if (InstallingModId == newId)
+                    if (ReferenceEquals(_installCts, cts))
                     {
                         InstallingModId = 0;
                         _installCts?.Dispose();
@@ -403,7 +405,7 @@ namespace DraneLix.ViewModels
                 DeletingModId = id;
 
                 // Deleting the mod that is installing cancels the install. That install's finally
-                // block then finds InstallingModId changed and skips its own cleanup.
+                // block then finds _installCts changed and skips its own cleanup.
                 lock (_installSync)
                 {
                     if (InstallingModId == id)
