@@ -491,6 +491,11 @@ public partial class ServerBrowserViewModel : ObservableObject, IRecipient<Refre
         // Process the batch in the background and return immediately
         Task.Run(async () =>
         {
+            // Batches are handled one at a time, so the empty-store check and the adds of one
+            // batch do not interleave with another's.
+            await _updateSemaphore.WaitAsync().ConfigureAwait(false);
+            try
+            {
             // Check if we have existing servers by getting the unique servers count
             var existingServerCount = _updateServersContentService.GetTotalServersCount();
             var isFirstBatch = existingServerCount == 0;
@@ -527,6 +532,11 @@ public partial class ServerBrowserViewModel : ObservableObject, IRecipient<Refre
                 // After the first Reset message is sent, all subsequent messages in this batch are Add messages
                 isFirstBatch = false;
                 
+            }
+            }
+            finally
+            {
+                _updateSemaphore.Release();
             }
         });
         
