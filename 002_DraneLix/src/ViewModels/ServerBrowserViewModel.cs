@@ -70,6 +70,8 @@ public partial class ServerBrowserViewModel : ObservableObject,
     /// </summary>
     private readonly Dispatcher _ui = Application.Current.Dispatcher;
     private readonly SemaphoreSlim _updateSemaphore = new(1, 1);
+    private readonly object _serviceUpdateLock = new();
+    private Task _serviceUpdateTail = Task.CompletedTask;
     private bool _filtersDirty;
 
     // Observable properties
@@ -1013,37 +1015,54 @@ public partial class ServerBrowserViewModel : ObservableObject,
             return;
         }
 
+        // Batches are applied one after another in arrival order.
+        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Task previous;
+        lock (_serviceUpdateLock)
+        {
+            previous = _serviceUpdateTail;
+            _serviceUpdateTail = done.Task;
+        }
+
         _ = Task.Run(async () =>
         {
-            // Only the first chunk that adds servers to an empty list is sent as Reset, so the UI
-            // replaces its list once and appends after that. For 450 new servers the chunks of
-            // 200, 200 and 50 go out as Reset, BatchAdded, BatchAdded.
-            var isFirstBatch = _updateServersContentService.GetTotalServersCount() == 0;
-
-            foreach (var chunk in serversBatch.Chunk(200))
+            await previous;
+            try
             {
-                var chunkList = chunk.ToList();
+                // Only the first chunk that adds servers to an empty list is sent as Reset, so the UI
+                // replaces its list once and appends after that. For 450 new servers the chunks of
+                // 200, 200 and 50 go out as Reset, BatchAdded, BatchAdded.
+                var isFirstBatch = _updateServersContentService.GetTotalServersCount() == 0;
 
-                // A chunk where every server is a duplicate sends nothing, but it still clears the
-                // first-batch flag, so a later chunk is never sent as Reset.
-                if (_updateServersContentService.AddUniqueServers(chunkList) <= 0)
+                foreach (var chunk in serversBatch.Chunk(200))
                 {
+                    var chunkList = chunk.ToList();
+
+                    // A chunk where every server is a duplicate sends nothing, but it still clears the
+                    // first-batch flag, so a later chunk is never sent as Reset.
+                    if (_updateServersContentService.AddUniqueServers(chunkList) <= 0)
+                    {
+                        isFirstBatch = false;
+                        continue;
+                    }
+
+                    var updateType = isFirstBatch ? ServerUpdateType.Reset : ServerUpdateType.BatchAdded;
+
+                    // Each chunk waits for its UI update before the next one is added. Background
+                    // priority lets input and rendering go first.
+                    await Application.Current.Dispatcher.InvokeAsync(() =>
+                    {
+                        _messenger.Send(new ServersUpdatedMessage(updateType, chunkList));
+                        _filtersDirty = true;
+                        TotalServersLoaded = _updateServersContentService.GetTotalServersCount();
+                    }, DispatcherPriority.Background);
+
                     isFirstBatch = false;
-                    continue;
                 }
-
-                var updateType = isFirstBatch ? ServerUpdateType.Reset : ServerUpdateType.BatchAdded;
-
-                // Each chunk waits for its UI update before the next one is added. Background
-                // priority lets input and rendering go first.
-                await Application.Current.Dispatcher.InvokeAsync(() =>
-                {
-                    _messenger.Send(new ServersUpdatedMessage(updateType, chunkList));
-                    _filtersDirty = true;
-                    TotalServersLoaded = _updateServersContentService.GetTotalServersCount();
-                }, DispatcherPriority.Background);
-
-                isFirstBatch = false;
+            }
+            finally
+            {
+                done.SetResult(true);
             }
         });
     }
