@@ -197,6 +197,7 @@ namespace DraneLix.ViewModels.Settings
                 Interval = TimeSpan.FromMilliseconds(650)
             };
             _autoSaveTimer.Tick += AutoSaveTimerOnTick;
+            AdditionalMods.CollectionChanged += (_, _) => AdditionalModsText = string.Join(";", AdditionalMods);
 
             PropertyChanged += OnSelfPropertyChanged;
             // A weak subscription filtered to Settings, so the store does not keep this view model
@@ -539,9 +540,10 @@ namespace DraneLix.ViewModels.Settings
                 WindowIsMaximized = _settingsStore.Settings?.WindowIsMaximized ?? false,
             };
 
-            // A non-empty text field wins over the AdditionalMods collection, and collection-only
-            // entries are then not saved. Text splits on ';', '\n' and '\r', is trimmed and is
-            // de-duplicated case-insensitively. For example, "@A; @a\n@B" gives ["@A", "@B"].
+            // A non-empty text field wins over the AdditionalMods collection; every collection
+            // change rewrites the text, so an entry added or removed there is saved too. Text
+            // splits on ';', '\n' and '\r', is trimmed and is de-duplicated case-insensitively.
+            // For example, "@A; @a\n@B" gives ["@A", "@B"].
             var extraMods = string.IsNullOrWhiteSpace(AdditionalModsText)
                 ? AdditionalMods
                 : AdditionalModsText.Split(new[] { ';', '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries)
@@ -572,8 +574,7 @@ namespace DraneLix.ViewModels.Settings
             if (string.IsNullOrEmpty(entry))
                 return;
 
-            // Changing the collection raises no PropertyChanged on this view model, so it does not
-            // restart the save timer.
+            // Changing the collection rewrites AdditionalModsText, which restarts the save timer.
             if (!AdditionalMods.Contains(entry, StringComparer.OrdinalIgnoreCase))
                 AdditionalMods.Add(entry);
 
