@@ -227,6 +227,7 @@ namespace DraneLix.ViewModels.SubsribeMods
                     await Task.Delay(2000, ct);
                 }
 
+                UpdateDownloadProgress();
                 LoadingMessage = null;
                 UpdateAllSubscribed();
             }
