@@ -680,6 +680,8 @@ namespace DraneLix.Windows
             _innerCircleOutline.Fill = System.Windows.Media.Brushes.Transparent;
             _innerCircleOutline.Opacity = cfg.OutlineOpacity;
             _innerCircleOutline.Margin = new Thickness(ox, oy, -ox, -oy);
+            if (cfg.CircleDashed) { _innerCircleOutline.StrokeDashArray = new System.Windows.Media.DoubleCollection { 2, 2 }; }
+            else { _innerCircleOutline.StrokeDashArray = null; }
         }
 
         // -------------------------------------------------------
