@@ -141,4 +141,12 @@ public class ServerFilterTests
         Assert.Equal(2, filter.AvailableMaps[1].Count);
         Assert.Equal(["enoch"], filter.GetSelectedMaps());
     }
+
+    [Fact]
+    public void ModSearchByACyrillicWordFindsOnlyModsWithThatWord()
+    {
+        List<ModInfo> mods = [new() { Name = "Базовое строительство", WorkshopId = 1 }, new() { Name = "Expansion Core", WorkshopId = 2 }];
+
+        Assert.Equal([1ul], _service.FilterMods(mods, "строительство").Select(m => m.WorkshopId!.Value));
+    }
 }

@@ -72,9 +72,9 @@ namespace DraneLix.Services.Filter
             if (string.IsNullOrWhiteSpace(name))
                 return string.Empty;
 
-            // Only ASCII letters and digits are kept. "[DZ] Base-Building+" becomes "dz base
-            // building", and accented letters become spaces.
-            string cleaned = Regex.Replace(name, @"[^a-zA-Z0-9\s]", " ");
+            // Only letters (of any script), combining marks and digits are kept. "[DZ]
+            // Base-Building+" becomes "dz base building", and "Строй-Мод" becomes "строй мод".
+            string cleaned = Regex.Replace(name, @"[^\p{L}\p{M}\p{N}\s]", " ");
             cleaned = Regex.Replace(cleaned, @"\s+", " ");
             return cleaned.Trim().ToLowerInvariant();
         }
