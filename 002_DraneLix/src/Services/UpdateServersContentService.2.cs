@@ -50,8 +50,8 @@ namespace DraneLix.Services
 
         public async Task ProcessServersInBatchesAsync(List<DayZServer> pageServers, CancellationToken ct, bool isInitialReset)
         {
-            // A list of zero or one server is skipped entirely, as is null.
-            if (pageServers == null || pageServers.Count <= 1)
+            // An empty list is skipped entirely, as is null.
+            if (pageServers == null || pageServers.Count == 0)
             {
                 return;
             }
