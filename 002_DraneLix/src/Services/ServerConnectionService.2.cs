@@ -57,8 +57,7 @@ public class ServerConnectionService
 
     private async Task<List<ulong>> GetMissingModIdsAsync(List<ModInfo> serverMods)
     {
-        // Only 50 subscriptions are read, so a mod outside that list counts as missing even if it
-        // is installed.
+        // Every subscription is read, with details asked for 50 at a time.
         var allMods = await _workshopService.GetLocalSubscriptionsWithDetailsAsync(50);
         var localIds = allMods.Where(m => m.InstallDirectory != null).Select(m => m.PublishedFileId).ToHashSet();
         var downloadingIds = allMods.Where(m => m.IsDownloading).Select(m => m.PublishedFileId).ToHashSet();
