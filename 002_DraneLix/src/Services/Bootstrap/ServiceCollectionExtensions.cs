@@ -171,7 +171,7 @@ namespace DraneLix.Services.Bootstrap
             services.AddSingleton<IServersGridManager, ServersGridManager>();
             services.AddSingleton<IDiscordManager, DiscordManager>();
             services.AddSingleton<ILastServerRestoreManager, LastServerRestoreManager>();
-            services.AddSingleton<IAutoСonnectManager, AutoСonnectManager>();
+            services.AddSingleton<IAutoConnectManager, AutoConnectManager>();
 
             // Crosshair overlay manager
             services.AddSingleton<ICrosshairHotkeyManager, CrosshairHotkeyManager>();

@@ -39,7 +39,7 @@ public partial class MainViewModel : ObservableObject
         News = 3
     }
 
-    private readonly IAutoСonnectManager _autoСonnectManager;
+    private readonly IAutoConnectManager _autoConnectManager;
     private readonly DayZLaunchService _dayZLaunchService;
     private readonly DiscordLanguageRefresher _discordLanguageRefresher;
     private readonly IDiscordManager _discordManager;
@@ -149,7 +149,7 @@ public partial class MainViewModel : ObservableObject
         IMainWindowStatusBarManager statusBarManager,
         IMessenger messenger,
         ILastServerRestoreManager lastServerRestoreManager,
-        IAutoСonnectManager autoСonnectManager,
+        IAutoConnectManager autoConnectManager,
         IDiscordManager discordManager)
     {
         _settingsService = settingsService;
@@ -168,7 +168,7 @@ public partial class MainViewModel : ObservableObject
         _statusBarManager = statusBarManager;
         _messenger = messenger;
         _lastServerRestoreManager = lastServerRestoreManager;
-        _autoСonnectManager = autoСonnectManager;
+        _autoConnectManager = autoConnectManager;
         _discordManager = discordManager;
 
         _logger.LogInformation("MainViewModel initialized");
@@ -712,7 +712,7 @@ public partial class MainViewModel : ObservableObject
         UpdatePopularServersAsync();
         _lastServerRestoreManager.RequestRestoreAsync();
         // Auto-connect runs last, after the server lists have been requested.
-        await _autoСonnectManager.TryAutoConnectAsync();
+        await _autoConnectManager.TryAutoConnectAsync();
     }
 
     private void SteamReadyStateChanged(object recipient, SteamReadyStateChangedMessage message)

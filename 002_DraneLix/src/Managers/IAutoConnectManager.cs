@@ -1,6 +1,6 @@
 namespace DraneLix.Managers;
 
-public interface IAutoСonnectManager
+public interface IAutoConnectManager
 {
     /// <summary>
     /// Returns a task so the attempt can be awaited without blocking the UI thread.

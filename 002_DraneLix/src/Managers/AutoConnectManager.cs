@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace DraneLix.Managers;
 
-public class AutoСonnectManager(ArgumentsService argumentsService, AutoConnectService autoConnect) : IAutoСonnectManager
+public class AutoConnectManager(ArgumentsService argumentsService, AutoConnectService autoConnect) : IAutoConnectManager
 {
     private readonly ArgumentsService _argumentsService = argumentsService;
     private readonly AutoConnectService _autoConnect = autoConnect;
