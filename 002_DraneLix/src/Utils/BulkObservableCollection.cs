@@ -319,17 +319,6 @@ public class BulkObservableCollection<T> : ObservableCollection<T>
         }
     }
 
-    private void UpdateItemAt(int index, T newItem)
-    {
-        var oldItem = Items[index];
-        if (!_comparer.Equals(oldItem, newItem))
-        {
-            _itemIndexMap.Remove(oldItem);
-        }
-        Items[index] = newItem;
-        _itemIndexMap[newItem] = index;
-    }
-
     private void RebuildIndexMap()
     {
         _itemIndexMap.Clear();
