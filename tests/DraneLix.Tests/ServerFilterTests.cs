@@ -49,11 +49,12 @@ public class ServerFilterTests
         [
             Row("Alpha PvP Community", "10.0.0.1", map: "chernarusplus", mods: ["Community Framework"]),
             Row("Bravo Survival", "10.0.0.2", map: "enoch", mods: ["Expansion Core"]),
-            Row("Charlie Hardcore", "10.0.0.3", map: "sakhal")
+            Row("Charlie Hardcore", "10.0.0.3", map: "sakhal", official: true)
         ];
 
         Assert.Equal(["Alpha PvP Community"], Names(_service.Filter(rows, new Filter { FilterText = "alph" })));
         Assert.Equal(["10.0.0.2:27016"], _index.SearchServers(maps: ["Enoch"]));
+        Assert.Equal(["10.0.0.3:27016"], _index.SearchServers(officialOnly: true));
         Assert.Equal(["Bravo Survival"], Names(_service.FindServersByModName(rows, "expans")));
     }
 

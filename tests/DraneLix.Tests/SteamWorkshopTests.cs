@@ -1,3 +1,4 @@
+using DraneLix.Services.Mods;
 using DraneLix.Services.Steamworks;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -68,5 +69,16 @@ public class SteamWorkshopTests : IDisposable
 
         Assert.False(_runtime.IsReady);
         Assert.Equal(SteamStartupGate.SteamNotRunning, _runtime.GetStartupGate());
+    }
+
+    [Fact]
+    public async Task AnInstallWithSteamNotRunningFails()
+    {
+        Environment.SetEnvironmentVariable("DRANELIX_STEAM_STUB_DIR", null);
+        await _runtime.StartAsync(CancellationToken.None);
+        var workshop = new SteamWorkshopService(AppId, NullLogger<ISteamWorkshopService>.Instance, _runtime);
+        var installer = new ModInstallService(NullLogger<IModInstallService>.Instance, workshop);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => installer.InstallAsync(ModId, CancellationToken.None));
     }
 }

@@ -147,7 +147,21 @@ public sealed class ModsManager : IModsManager, IDisposable
             await _lockChannel.Writer.WriteAsync(async token =>
             {
                 await _dispatcher.RunAsync(() => _messenger.Send(new ModOperationStateMessage(item.PublishedFileId, IsInOperation: true))).ConfigureAwait(false);
-                await _installer.InstallAsync(item.PublishedFileId, token).ConfigureAwait(false);
+                try
+                {
+                    await _installer.InstallAsync(item.PublishedFileId, token).ConfigureAwait(false);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    // A failed install ends the item's operation and is reported like a failed load.
+                    await _dispatcher.RunAsync(() =>
+                    {
+                        _messenger.Send(new ModOperationStateMessage(item.PublishedFileId, IsInOperation: false));
+                        _messenger.Send(new ModsOperationErrorMessage(ex.Message));
+                        _messenger.Send(new ModsStatusUpdatedMessage("Error"));
+                    }).ConfigureAwait(false);
+                    return;
+                }
                 _luceneModsIndexService.IndexEntity(item);
                 await _dispatcher.RunAsync(() =>
                 {

@@ -70,9 +70,15 @@ namespace DraneLix.Services
                 if (filter.Joined && !server.Joined)
                     return false;
 
+                if (filter.Online && server.Server.Players <= 0)
+                    return false;
+
+                if (filter.Official && !server.Server.Official)
+                    return false;
+
                 // Joined servers bypass every filter that follows (password, mods, perspective,
-                // capacity, ping, anti-cheat). The text, map, region, favourite and joined filters
-                // above still apply to them.
+                // capacity, ping, anti-cheat). The text, map, region, favourite, joined, online and
+                // official filters above still apply to them.
                 if (server.Joined)
                     return true;
 

@@ -127,7 +127,8 @@ namespace DraneLix.Services
                 new Int32Field(FIELD_MOD_COUNT, server.Server.Mods?.Count ?? 0, Field.Store.YES),
                 new StringField(FIELD_PASSWORD_REQUIRED, server.Server.PasswordRequired ? "true" : "false", Field.Store.YES),
                 new StringField(FIELD_FIRST_PERSON, server.Server.FirstPerson == true ? "true" : "false", Field.Store.YES),
-                new StringField(FIELD_BATTLEYE_ENABLED, server.Server.BattleyeEnabled ? "true" : "false", Field.Store.YES)
+                new StringField(FIELD_BATTLEYE_ENABLED, server.Server.BattleyeEnabled ? "true" : "false", Field.Store.YES),
+                new StringField(FIELD_OFFICIAL, server.Server.Official ? "true" : "false", Field.Store.YES)
             };
 
             // Add time info if available

@@ -159,10 +159,10 @@ namespace DraneLix.Utils
                     }
                     else
                     {
-                        // Duplicates inside the input itself are not caught here, because the map
-                        // is rebuilt only after the loop; the rebuild keeps the last index for
-                        // such keys.
+                        // The new key is mapped at once, so a later equal item in the same input
+                        // replaces this one instead of being added again.
                         this.Items.Add(item);
+                        _itemIndexMap[item] = this.Items.Count - 1;
                     }
                 }
 

@@ -83,6 +83,7 @@ namespace DraneLix.Services.Filter
             // servers whose perspective is unknown.
             doc.Add(new StringField(FIELD_FIRST_PERSON, server.Server.FirstPerson == true ? "true" : "false", Field.Store.NO));
             doc.Add(new StringField(FIELD_BATTLEYE_ENABLED, server.Server.BattleyeEnabled ? "true" : "false", Field.Store.NO));
+            doc.Add(new StringField(FIELD_OFFICIAL, server.Server.Official ? "true" : "false", Field.Store.NO));
 
             if (!string.IsNullOrWhiteSpace(server.Address))
             {

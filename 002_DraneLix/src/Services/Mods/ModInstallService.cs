@@ -39,9 +39,9 @@ public class ModInstallService : IModInstallService, IDisposable
         }
         catch (Exception ex)
         {
-            // Failures are logged and swallowed, and cancellation is silent, so callers cannot
-            // tell success from failure.
+            // Failures are logged and passed on to the caller; cancellation is silent.
             _logger.LogError($"[InstallModAsync] {ex}");
+            throw;
         }
     }
 
